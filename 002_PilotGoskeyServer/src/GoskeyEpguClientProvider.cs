@@ -13,9 +13,12 @@ namespace PilotGoskeyServer
         private GoskeyEpguClient _client;
         private Settings.GoskeySettings _clientSettings;
 
-        public GoskeyEpguClientProvider(Settings.ISettingsStore settings)
+        private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+
+        public GoskeyEpguClientProvider(Settings.ISettingsStore settings, Microsoft.Extensions.Configuration.IConfiguration configuration)
         {
             _settings = settings;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -36,30 +39,39 @@ namespace PilotGoskeyServer
 
                 // Once the settings differ, the earlier client is never returned, so incomplete
                 // settings throw on every call until they are filled in.
-                if (!settings.IsComplete)
-                    throw new GoskeyNotConfiguredException("Не заданы настройки Госключа");
-
-                // A missing certificate is reported with its thumbprint. Nothing is cached, so
-                // every call repeats the lookup.
-                CpX509Certificate2 certificate = CertificateManager.GetCertificate(settings.CertificateThumbprint) ??
-                    throw new GoskeyNotConfiguredException("Сертификат " + settings.CertificateThumbprint + " не найден");
-
-                Organisation organisation = CertificateManager.GetOrganisation(certificate);
-
-                _client = new GoskeyEpguClient(new GoskeyEpguClientOptions
-                {
-                    ApiKey = settings.ApiKey,
-                    SigningCertificate = certificate,
-                    OrganisationName = organisation.Name,
-                    OrganisationInn = organisation.Inn,
-                    EpguBaseUrl = settings.EpguBaseUrl,
-                    EsiaHost = settings.EsiaHost
-                });
+                _client = CreateClient(settings, _configuration);
                 // This is stored only after the client is built, so a throw above leaves the
                 // previous client and settings pair unchanged.
                 _clientSettings = settings;
                 return _client;
             }
+        }
+
+        /// <summary>
+        /// Клиент по настройкам Госключа. Адреса ЕПГУ и ЕСИА берутся из контура, если в конфигурации
+        /// не заданы Goskey:EpguBaseUrl и Goskey:EsiaHost.
+        /// </summary>
+        public static GoskeyEpguClient CreateClient(Settings.GoskeySettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration)
+        {
+            if (!settings.IsComplete)
+                throw new GoskeyNotConfiguredException("Не заданы настройки Госключа");
+
+            // A missing certificate is reported with its thumbprint. Nothing is cached, so
+            // every call repeats the lookup.
+            CpX509Certificate2 certificate = CertificateManager.GetCertificate(settings.CertificateThumbprint) ??
+                throw new GoskeyNotConfiguredException("Сертификат " + settings.CertificateThumbprint + " не найден");
+
+            Organisation organisation = CertificateManager.GetOrganisation(certificate);
+
+            return new GoskeyEpguClient(new GoskeyEpguClientOptions
+            {
+                ApiKey = settings.ApiKey,
+                SigningCertificate = certificate,
+                OrganisationName = organisation.Name,
+                OrganisationInn = organisation.Inn,
+                EpguBaseUrl = configuration["Goskey:EpguBaseUrl"] ?? settings.EpguBaseUrl,
+                EsiaHost = configuration["Goskey:EsiaHost"] ?? settings.EsiaHost
+            });
         }
 
         /// <summary>

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
+using ProtoBuf;
 using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.Server.Api;
 using Welletec.Pilot.Server.Api.Contracts;
@@ -31,6 +35,9 @@ namespace PilotGoskeyServer
         public void NotifySettingsChangeset(string settingKey) { }
     }
 
+    /// <summary>Обработчик команды сервера.</summary>
+    internal delegate void CommandRequestedDelegate(string commandName, Guid requestId, byte[] data);
+
     /// <summary>
     /// Передаёт команды сервера зарегистрированным обработчикам и публикует результаты их выполнения.
     /// </summary>
@@ -56,6 +63,41 @@ namespace PilotGoskeyServer
             // name.
             foreach (var listener in _commandListeners.Values)
                 listener.Invoke(commandName, requestId, data);
+        }
+
+        /// <summary>
+        /// Команда называет метод <typeparamref name="T"/>, её данные — protobuf аргумента метода. Результат
+        /// уходит как protobuf, исключение — текстом сообщения.
+        /// </summary>
+        public void RegisterCommandHandler<T>(T handler)
+        {
+            _commandListeners[typeof(T)] = (commandName, requestId, data) => _ = HandleAsync(handler, commandName, requestId, data);
+        }
+
+        private async Task HandleAsync<T>(T handler, string commandName, Guid requestId, byte[] data)
+        {
+            var method = typeof(T).GetMethod(commandName);
+            // Команды чужих обработчиков пропускаем.
+            if (method == null)
+                return;
+            try
+            {
+                object argument;
+                using (var input = new MemoryStream(data ?? Array.Empty<byte>()))
+                    argument = Serializer.NonGeneric.Deserialize(method.GetParameters()[0].ParameterType, input);
+                var task = (Task)method.Invoke(handler, new[] { argument });
+                await task;
+                using (var output = new MemoryStream())
+                {
+                    Serializer.NonGeneric.Serialize(output, task.GetType().GetProperty("Result").GetValue(task));
+                    PublishSuccess<T>(requestId, output.ToArray());
+                }
+            }
+            catch (Exception e)
+            {
+                var error = e is TargetInvocationException { InnerException: { } inner } ? inner : e;
+                PublishError<T>(requestId, Encoding.UTF8.GetBytes(error.Message));
+            }
         }
 
         private void PublishSuccess<T>(Guid id, byte[] data)

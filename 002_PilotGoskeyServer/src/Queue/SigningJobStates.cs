@@ -17,5 +17,5 @@ public static class SigningJobStates
         SigningJobState.Failed or
         SigningJobState.Expired or
         SigningJobState.Rejected or
-        SigningJobState.Canceled;
+        SigningJobState.Cancelled;
 }
