@@ -109,6 +109,8 @@ namespace PilotGoskeyServer
                 SigningJobState.Sending => SigningState.Sending,
                 SigningJobState.WaitingForSignature => SigningState.WaitingForSignature,
                 SigningJobState.Signed => SigningState.Signed,
+                // Подписи получены и записываются в Pilot: для клиента заявка подписана.
+                SigningJobState.SigningSaving => SigningState.Signed,
                 SigningJobState.Completed => SigningState.Completed,
                 SigningJobState.Rejected => SigningState.Rejected,
                 SigningJobState.Expired => SigningState.Expired,

@@ -37,6 +37,7 @@ services.AddHostedService(sp => sp.GetRequiredService<PilotConnectionProvider>()
 services.AddSingleton<IPilotPeople, PilotPeople>();
 services.AddSingleton<IPilotDocuments, PilotDocuments>();
 services.AddSingleton<IGoskeyGateway, GoskeyEpguClientProvider>();
+services.AddHostedService<SigningProcessor>();
 services.AddSingleton<GoskeyService>();
 services.AddSingleton<IGoskeyService>(sp => new GoskeyServiceLogger(
     sp.GetRequiredService<GoskeyService>(), sp.GetRequiredService<ILogger<GoskeyServiceLogger>>()));

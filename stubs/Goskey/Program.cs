@@ -176,7 +176,7 @@ app.MapPost("/api/gusmev/order/{id}", (string id, HttpRequest request) =>
     }
 });
 
-// ЕПГУ: the Base64 detached signature of one document, by the history id of the signed status.
+// ЕПГУ: the detached signature (DER) of one document, by the history id of the signed status.
 app.MapGet("/api/storage/v2/files/{historyId:long}/3/download", (long historyId, string? mnemonic, HttpRequest request) =>
 {
     if (Authorized(request) is null)
@@ -185,7 +185,7 @@ app.MapGet("/api/storage/v2/files/{historyId:long}/3/download", (long historyId,
     var document = order?.Documents.FirstOrDefault(d => d.Name == mnemonic || d.Name + ".sig" == mnemonic);
     if (document?.Signature is not { } signature)
         return Error(404, "NOT_FOUND", $"Нет подписи {mnemonic} для статуса {historyId}");
-    return Results.File(Encoding.ASCII.GetBytes(Convert.ToBase64String(signature)), "application/octet-stream", document.Name + ".sig");
+    return Results.File(signature, "application/octet-stream", document.Name + ".sig");
 });
 
 // Stand-in actions: the signer's decision, the order list and token revocation.
