@@ -103,10 +103,10 @@ namespace CryptoProvider.Goskey.View
                         CloseRequested?.Invoke(this, EventArgs.Empty);
                         return;
 
-                    case SigningState.Error:
-                    case SigningState.Canceled:
-                    case SigningState.JobNotFound:
-                    case SigningState.JobAbortedOrRemove:
+                    case SigningState.Failed:
+                    case SigningState.Cancelled:
+                    case SigningState.Rejected:
+                    case SigningState.Expired:
                         CompleteLast(ProgressMessageState.Error);
                         return;
                 }
