@@ -17,6 +17,8 @@ using PilotGoskeyServer.Web;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
+// Скрипты Blazor и стили отдаются и при запуске из папки сборки, не только из публикации.
+builder.WebHost.UseStaticWebAssets();
 
 services.AddDbContextFactory<GoskeyDbContext>(options =>
     options.UseSqlite(builder.Configuration.GetConnectionString("Goskey")));

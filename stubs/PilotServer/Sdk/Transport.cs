@@ -64,7 +64,8 @@ namespace Welletec.Pilot.Transport
             if (_acceptAnyServerCertificate)
                 handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;
             _http = new HttpClient(handler) { BaseAddress = _server };
-            _session = CallAsync<WireSession>(HttpMethod.Post, "api/connect", null).GetAwaiter().GetResult().SessionId.ToString();
+            // Synchronous calls run on the pool, so a caller with a synchronization context does not deadlock.
+            _session = Task.Run(() => CallAsync<WireSession>(HttpMethod.Post, "api/connect", null)).GetAwaiter().GetResult().SessionId.ToString();
             _ = Task.Run(PollAsync);
         }
 
@@ -82,7 +83,7 @@ namespace Welletec.Pilot.Transport
         public IServerCommandApi GetServerCommandApi(IServerCommandCallback callback)
         {
             _commands = callback;
-            SendAsync(HttpMethod.Post, "api/commands/register", null).GetAwaiter().GetResult().Dispose();
+            Task.Run(() => SendAsync(HttpMethod.Post, "api/commands/register", null)).GetAwaiter().GetResult().Dispose();
             return new ServerApi(this);
         }
 
@@ -95,7 +96,7 @@ namespace Welletec.Pilot.Transport
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-                SendAsync(HttpMethod.Post, "api/disconnect", null, cts.Token).GetAwaiter().GetResult().Dispose();
+                Task.Run(() => SendAsync(HttpMethod.Post, "api/disconnect", null, cts.Token)).GetAwaiter().GetResult().Dispose();
             }
             catch
             {
@@ -221,7 +222,7 @@ namespace Welletec.Pilot.Transport
         public Task PutFileInArchiveAsync(DFileBody body) => Post("api/files/archive", body);
 
         public void PublishCommandResult(Guid requestId, byte[] data, ServerCommandResult result) =>
-            Post("api/commands/result", new WireCommandResult(requestId, data, result)).GetAwaiter().GetResult();
+            Task.Run(() => Post("api/commands/result", new WireCommandResult(requestId, data, result))).GetAwaiter().GetResult();
     }
 }
 
