@@ -1,6 +1,6 @@
 using PilotGoskey.Core;
 using ProtoBuf;
-using Xunit;
+
 
 namespace PilotGoskey.Tests;
 
