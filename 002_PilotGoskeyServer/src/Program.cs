@@ -19,6 +19,10 @@ var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
 // Скрипты Blazor и стили отдаются и при запуске из папки сборки, не только из публикации.
 builder.WebHost.UseStaticWebAssets();
+// Журнал службы в памяти для страницы /logs.
+var serviceLog = new ServiceLog(TimeProvider.System);
+builder.Logging.AddProvider(serviceLog);
+services.AddSingleton(serviceLog);
 
 services.AddDbContextFactory<GoskeyDbContext>(options =>
     options.UseSqlite(builder.Configuration.GetConnectionString("Goskey")));
