@@ -15,10 +15,12 @@ public sealed class ServiceHost : WebApplicationFactory<Program>
 {
     public readonly string Folder = Directory.CreateTempSubdirectory("pgs-test-").FullName;
     private readonly Dictionary<string, string> _settings;
+    private readonly Action<IServiceCollection> _services;
 
-    public ServiceHost(Dictionary<string, string> settings = null)
+    public ServiceHost(Dictionary<string, string> settings = null, Action<IServiceCollection> services = null)
     {
         _settings = settings ?? new();
+        _services = services;
         UseKestrel();
         StartServer();
     }
@@ -30,6 +32,8 @@ public sealed class ServiceHost : WebApplicationFactory<Program>
         builder.UseSetting("Settings:Queue:PollIntervalSeconds", "1");
         foreach (var (key, value) in _settings)
             builder.UseSetting(key, value);
+        if (_services != null)
+            builder.ConfigureServices(_services);
     }
 
     public T Get<T>() => Services.GetRequiredService<T>();
@@ -95,7 +99,7 @@ public sealed class StandIn : IDisposable
         var root = bin;
         while (!File.Exists(Path.Combine(root, "PilotGoskey.sln")))
             root = Path.GetDirectoryName(root.TrimEnd('/'));
-        var configuration = new DirectoryInfo(bin).Parent!.Parent!.Name;
+        var configuration = new DirectoryInfo(bin).Parent!.Name;
         _dll = Path.Combine(root, "stubs", project, "bin", configuration, "net10.0", Path.GetFileName(project) == "Server" ? "PilotServerStandIn.dll" : "GoskeyStandIn.dll");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

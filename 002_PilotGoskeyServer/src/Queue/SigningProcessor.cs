@@ -148,10 +148,10 @@ internal sealed class SigningProcessor(IDbContextFactory<GoskeyDbContext> dbFact
             job.Transition(now, SigningJobState.Signed, "Документы подписаны в Госключе");
         else if (status.StatusId == GoskeyOrderStatus.SIGNING_REJECTED)
             job.Finish(now, SigningJobState.Rejected, "Подписант отказался подписать документы");
-        else if (status.StatusId == GoskeyOrderStatus.ERROR || status.IsFinal)
-            job.Finish(now, SigningJobState.Failed, $"Госключ: {status.StatusName}");
         else if (IsExpired(job))
             job.Finish(now, SigningJobState.Expired, "Срок подписания истёк, документы не подписаны");
+        else if (status.StatusId == GoskeyOrderStatus.ERROR || status.IsFinal)
+            job.Finish(now, SigningJobState.Failed, $"Госключ: {status.StatusName}");
         else if (changed)
             job.AddEvent(now, $"Статус в Госключе: {status.StatusName}");
     }
