@@ -6,7 +6,7 @@ public static class Snils
     /// <summary>Текст ошибки или null, если СНИЛС верен.</summary>
     public static string? Validate(string? value)
     {
-        if (string.IsNullOrWhiteSpace(value) || value.Any(c => !char.IsDigit(c) && c is not (' ' or '-')))
+        if (string.IsNullOrWhiteSpace(value) || value.Any(c => !char.IsAsciiDigit(c) && c is not (' ' or '-')))
             return "СНИЛС состоит из 11 цифр, например 112-233-445 95";
         var digits = Digits(value);
         if (digits.Length != 11)
