@@ -44,13 +44,14 @@ public class ConsoleTests
     {
         using var host = new ServiceHost();
         await host.Get<AdminAuth>().CreateAsync("admin", "Иванов И. И.", "password1");
+        await host.Get<AdminAuth>().CreateAsync("oidc", "Петров П. П.", null);
         var browser = host.Browser();
         Assert.Equal("/login?ReturnUrl=%2Fjobs", ServiceHost.Target(await browser.GetAsync("/jobs")));
         async Task<string> SignIn(string login, string password) => WebUtility.HtmlDecode(await (await ServiceHost.PostFormAsync(browser,
             "/login", ("Input.Login", login), ("Input.Password", password))).Content.ReadAsStringAsync());
 
-        Assert.Contains("Неверный логин или пароль", await SignIn("admin", "wrong-password"));
-        Assert.Contains("Неверный логин или пароль", await SignIn("nobody", "password1"));
+        foreach (var (login, password) in new[] { ("admin", "wrong-password"), ("nobody", "password1"), ("oidc", "password1") })
+            Assert.Contains("Неверный логин или пароль", await SignIn(login, password));
         // С другого компьютера формы нет, и присланную в обход неё страница не принимает.
         Assert.Contains("можно войти только через OIDC", await host.Browser(remote: true).GetStringAsync("/login"));
         var form = await Pages.FormAsync(browser, "/login", ("Input.Login", "admin"), ("Input.Password", "password1"));
@@ -74,7 +75,7 @@ public class ConsoleTests
         var audit = await host.Get<AuditLog>().ListAsync(new AuditFilter(AuditGroup.SignIns));
         Assert.Equal(
         [
-            "Неверный пароль", "Неизвестный логин", "Вход по паролю", "Выход",
+            "Неверный пароль", "Неизвестный логин", "У администратора нет пароля", "Вход по паролю", "Выход",
             "Неверный пароль", "Неверный пароль", "Неверный пароль", "Неверный пароль",
             "Вход заблокирован на минуту после 5 неудачных попыток", "Вход заблокирован на минуту после 5 неудачных попыток",
         ], audit.Items.Reverse().Select(e => e.Details));

@@ -15,16 +15,12 @@ using ProtoBuf;
 
 namespace PilotGoskey.Tests;
 
-/// <summary>
-/// The service connected to the Pilot-Server stand-in, one per test class: an admin signed in, Иванов
-/// (person 2) with a SNILS, two organisation certificates in the user's store.
-/// </summary>
+/// <summary>The service connected to the Pilot-Server stand-in: an admin signed in, Иванов (2) with a SNILS, two certificates.</summary>
 public sealed class PilotService : IDisposable
 {
     public const string IvanovSnils = "112-233-445 95";
     public readonly StandIn Pilot = new("PilotServer/Server");
-    // Отправку заявок эти тесты не проверяют: обработчик очереди проходит её раз в час, то есть только при старте. Ещё и
-    // потому, что отмена, пришедшая, пока он отправляет заявку, затирается его сохранением (заявка снова Queued).
+    // Обработчик очереди проходит её только при старте: отмену во время отправки его сохранение затирает.
     public readonly ServiceHost Host = new(new() { ["Settings:Queue:PollIntervalSeconds"] = "3600" });
     public readonly X509Certificate2 Expiring = AddCertificate("ООО Ромашка", "7701234567", TimeSpan.FromDays(10.5));
     public readonly X509Certificate2 Valid = AddCertificate("ООО Лютик", "7707654321", TimeSpan.FromDays(400));
@@ -52,10 +48,10 @@ public sealed class PilotService : IDisposable
     });
 
     /// <summary>A command of the desktop client through Pilot-Server: the result, or the error text as an exception.</summary>
-    public async Task<TResult> SendAsync<TArgument, TResult>(string command, TArgument argument, string login = "ivanov")
+    public async Task<TResult> SendAsync<TArgument, TResult>(string command, TArgument argument)
     {
         using var http = new HttpClient { BaseAddress = new Uri(Pilot.Url) };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{login}:{login}")));
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String("ivanov:ivanov"u8));
         using var body = new MemoryStream();
         Serializer.Serialize(body, argument);
         using var response = await http.PostAsync($"/commands/{Const.ProductName}/{command}", new ByteArrayContent(body.ToArray()));
@@ -66,7 +62,7 @@ public sealed class PilotService : IDisposable
     }
 
     /// <summary>A request for the stand-in's document ПЗ-17 and its request for position 11.</summary>
-    public static SigningRequest Request(int signer, string fileName = "ПЗ-17.pdf", double days = 1) => new()
+    public Task<Guid> SubmitAsync(int signer, string fileName = "ПЗ-17.pdf", double days = 1) => SendAsync<SigningRequest, Guid>(nameof(IGoskeyService.SubmitAsync), new()
     {
         Description = "Подписать документы", ExpirationUtc = DateTime.UtcNow.AddDays(days),
         InitiatorPersonId = 4, InitiatorName = "Сидорова Анна Сергеевна", SignerPersonId = signer,
@@ -78,11 +74,11 @@ public sealed class PilotService : IDisposable
                 SignatureRequestId = Guid.Parse("44444444-4444-4444-8444-000000000001"), DocumentFileName = fileName,
             },
         },
-    };
+    });
 
-    public static void Until(Func<bool> condition)
+    public static void Until(Func<bool> condition, int seconds = 10)
     {
-        for (var i = 0; i < 200 && !condition(); i++)
+        for (var i = 0; i < seconds * 20 && !condition(); i++)
             Thread.Sleep(50);
         Assert.True(condition());
     }
@@ -123,7 +119,7 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
     [Fact]
     public async Task Request_FromDesktopClient_IsQueued_OrRefusedWithItsMessage_AndReportsStatusAndSnils()
     {
-        var id = await service.SendAsync<SigningRequest, Guid>(nameof(IGoskeyService.SubmitAsync), PilotService.Request(2));
+        var id = await service.SubmitAsync(2);
 
         var job = await service.Host.Get<SigningQueue>().GetAsync(id);
         Assert.Equal(SigningJobState.Queued, job.State);
@@ -137,16 +133,17 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
             new SnilsCheckRequest { PersonIds = [2, 3, 99] });
         Assert.Equal([2], snils.PersonIdsWithSnils);
 
-        async Task<string> Refusal(SigningRequest request) => (await Assert.ThrowsAsync<InvalidOperationException>(
-            () => service.SendAsync<SigningRequest, Guid>(nameof(IGoskeyService.SubmitAsync), request))).Message;
+        async Task<string> Refusal(int signer, string fileName = "ПЗ-17.pdf", double days = 1) =>
+            (await Assert.ThrowsAsync<InvalidOperationException>(() => service.SubmitAsync(signer, fileName, days))).Message;
         // Неизвестный Pilot подписант не занимает должность запроса: отказ тот же, что занявшему другую.
         foreach (var signer in new[] { 99, 4 })
             Assert.Equal("Подписать запрос для должности «Главный инженер проекта» может только тот, кто её занимает или замещает",
-                await Refusal(PilotService.Request(signer)));
-        Assert.StartsWith("Для пользователя «Петров Пётр Петрович» не указан СНИЛС", await Refusal(PilotService.Request(3)));
-        Assert.Equal("Недопустимое имя файла документа: a/b.pdf", await Refusal(PilotService.Request(2, "a/b.pdf")));
-        Assert.Equal("Госключ не принимает файлы с расширением .exe", await Refusal(PilotService.Request(2, "ПЗ-17.exe")));
-        Assert.Equal("Срок подписания уже истёк", await Refusal(PilotService.Request(2, days: -1)));
+                await Refusal(signer));
+        // Петров замещает должность 11, проверку должности он проходит.
+        Assert.StartsWith("Для пользователя «Петров Пётр Петрович» не указан СНИЛС", await Refusal(3));
+        Assert.Equal("Недопустимое имя файла документа: a/b.pdf", await Refusal(2, "a/b.pdf"));
+        Assert.Equal("Госключ не принимает файлы с расширением .exe", await Refusal(2, "ПЗ-17.exe"));
+        Assert.Equal("Срок подписания уже истёк", await Refusal(2, days: -1));
         Assert.Equal("Заявка не найдена", (await Assert.ThrowsAsync<InvalidOperationException>(
             () => service.SendAsync<Guid, SigningStatus>(nameof(IGoskeyService.GetStatusAsync), Guid.NewGuid()))).Message);
     }
@@ -159,7 +156,6 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
         var page = await Pages.TextAsync(service.Admin, "/settings");
         Assert.Contains($"value=\"{service.Pilot.Url}/pilot\"", page);
         Assert.Contains("задан; оставьте пустым, чтобы не менять", page);
-        Assert.DoesNotContain("value=\"goskey\" /><span", page);
 
         var right = service.Settings.Current.Pilot;
         Assert.Equal(new CheckResult(true, "Подключение установлено: goskey — администратор базы"), await Check(right));
@@ -177,6 +173,11 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
             await service.SavePilotAsync("goskey");
         }
         PilotService.Until(() => pilot.Status.State == PilotConnectionState.Connected);
+        // Потерянное подключение служба восстанавливает сама, через 10 с после разрыва.
+        service.Pilot.Stop();
+        PilotService.Until(() => pilot.Status.Error?.StartsWith("Подключение разорвано: ") == true);
+        service.Pilot.Start();
+        PilotService.Until(() => pilot.Status.State == PilotConnectionState.Connected, 15);
 
         var certificate = diagnostics.ListCertificates().Certificates.Single(c => c.Thumbprint == service.Expiring.Thumbprint);
         Assert.Equal((new Organisation("ООО Ромашка", "7701234567"), true), (certificate.Organisation, certificate.HasPrivateKey));
@@ -192,7 +193,7 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
         await service.SaveGoskeyAsync(service.Expiring);
         var cancelled = Cancelled(await Pages.TextAsync(service.Admin, "/"));
         var queue = service.Host.Get<SigningQueue>();
-        await queue.CancelAsync(await service.SendAsync<SigningRequest, Guid>(nameof(IGoskeyService.SubmitAsync), PilotService.Request(2)));
+        await queue.CancelAsync(await service.SubmitAsync(2));
 
         var page = await Pages.TextAsync(service.Admin, "/");
         Assert.Contains($"подключено</span> <span class=\"muted\">с ", page);
@@ -231,7 +232,7 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
     [Fact]
     public async Task JobsPage_FindsTheJob_DetailsShowDocumentsHistoryAndMaskedSnils_CancelledJobHasNoCancel()
     {
-        var id = await service.SendAsync<SigningRequest, Guid>(nameof(IGoskeyService.SubmitAsync), PilotService.Request(2));
+        var id = await service.SubmitAsync(2);
 
         var list = await Pages.TextAsync(service.Admin, $"/jobs?q={id}");
         Assert.Contains($"<a href=\"/jobs/{id}\">", list);

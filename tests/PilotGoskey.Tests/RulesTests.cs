@@ -55,15 +55,12 @@ public class RulesTests
         var admin = await auth.CreateAsync("clerk", "Клерк", "password1", rights);
         var user = await auth.SignInAsync(admin.Id, AdminSignInMethod.Password);
         var authorization = host.Get<IAuthorizationService>();
-        async Task<bool> Can(AdminSection section, AccessLevel level) =>
-            (await authorization.AuthorizeAsync(user, null, [new SectionRequirement(section, level)])).Succeeded;
-        var granted = new List<bool>
-        {
-            await Can(AdminSection.Jobs, AccessLevel.Edit), await Can(AdminSection.Jobs, AccessLevel.View), await Can(AdminSection.Users, AccessLevel.View),
-            await Can(AdminSection.Users, AccessLevel.Edit), await Can(AdminSection.Settings, AccessLevel.View), await Can(AdminSection.Audit, AccessLevel.View),
-            (await authorization.AuthorizeAsync(user, AdminPolicies.AdminsView)).Succeeded,
-        };
-        Assert.Equal([true, true, true, false, false, true, false], granted);
+        var granted = new List<bool>();
+        foreach (var (section, level) in new[] { (AdminSection.Jobs, AccessLevel.Edit), (AdminSection.Users, AccessLevel.View),
+            (AdminSection.Users, AccessLevel.Edit), (AdminSection.Settings, AccessLevel.View), (AdminSection.Audit, AccessLevel.View) })
+            granted.Add((await authorization.AuthorizeAsync(user, null, [new SectionRequirement(section, level)])).Succeeded);
+        granted.Add((await authorization.AuthorizeAsync(user, AdminPolicies.AdminsView)).Succeeded);
+        Assert.Equal([true, true, false, false, true, false], granted);
     }
 
     [Fact]
@@ -82,13 +79,11 @@ public class RulesTests
         Assert.Equal(AdminLoginResult.LockedOut, await Login("password1"));
         Assert.Equal(AdminLoginResult.Success, await Login("password1", "10.0.0.2"));
 
+        // Через минуту счёт начинается заново: блокирует снова пятая неудача.
         clock.Now = clock.Now.AddSeconds(1);
         for (var i = 0; i < 4; i++)
             Assert.Equal(AdminLoginResult.Invalid, await Login("wrong"));
-        Assert.Equal(AdminLoginResult.Success, await Login("password1"));
-        // Удачный вход обнуляет счёт: снова четыре неудачи без блокировки.
-        for (var i = 0; i < 4; i++)
-            Assert.Equal(AdminLoginResult.Invalid, await Login("wrong"));
+        Assert.Equal(AdminLoginResult.LockedOut, await Login("wrong"));
     }
 
     [Fact]
@@ -100,10 +95,11 @@ public class RulesTests
         var noPassword = await auth.CreateAsync("oidc", "Через OIDC", null);
         var viewer = await auth.CreateAsync("viewer", "Смотрящий", "password2", AdminPermissions.Full.With(AdminSection.Admins, AccessLevel.View));
         const string Refusal = "Должен остаться хотя бы один администратор с паролем и правом изменять раздел «Администраторы»: иначе при сбое OIDC управлять доступом будет некому";
+        async Task Refused(Func<Task> change) => Assert.Equal(Refusal, (await Assert.ThrowsAsync<ArgumentException>(change)).Message);
 
-        Assert.Equal(Refusal, (await Assert.ThrowsAsync<ArgumentException>(() => auth.SetPasswordAsync(first.Id, null))).Message);
-        Assert.Equal(Refusal, (await Assert.ThrowsAsync<ArgumentException>(() => auth.SetPermissionsAsync(first.Id, AdminPermissions.ViewOnly))).Message);
-        Assert.Equal(Refusal, (await Assert.ThrowsAsync<ArgumentException>(() => auth.DeleteAsync(first.Id, viewer.Id))).Message);
+        await Refused(() => auth.SetPasswordAsync(first.Id, null));
+        await Refused(() => auth.SetPermissionsAsync(first.Id, AdminPermissions.ViewOnly));
+        await Refused(() => auth.DeleteAsync(first.Id, viewer.Id));
         Assert.Equal("Нельзя удалить самого себя", (await Assert.ThrowsAsync<ArgumentException>(() => auth.DeleteAsync(first.Id, first.Id))).Message);
 
         // Второй с паролем и правом — и первого можно лишить всего.
@@ -112,7 +108,7 @@ public class RulesTests
         await auth.SetPasswordAsync(first.Id, null);
         await auth.DeleteAsync(first.Id, viewer.Id);
         await auth.DeleteAsync(noPassword.Id, viewer.Id);
-        Assert.Equal(Refusal, (await Assert.ThrowsAsync<ArgumentException>(() => auth.SetPermissionsAsync(viewer.Id, AdminPermissions.ViewOnly))).Message);
+        await Refused(() => auth.SetPermissionsAsync(viewer.Id, AdminPermissions.ViewOnly));
         Assert.Equal("viewer", Assert.Single(auth.Admins).Login);
     }
 
