@@ -52,7 +52,7 @@ public class ConsoleTests
 
         foreach (var (login, password) in new[] { ("admin", "wrong-password"), ("nobody", "password1"), ("oidc", "password1") })
             Assert.Contains("Неверный логин или пароль", await SignIn(login, password));
-        // С другого компьютера формы нет, и присланную в обход неё страница не принимает.
+        // A remote visitor gets no form, and a form posted past it is not accepted.
         Assert.Contains("можно войти только через OIDC", await host.Browser(remote: true).GetStringAsync("/login"));
         var form = await Pages.FormAsync(browser, "/login", ("Input.Login", "admin"), ("Input.Password", "password1"));
         form.Headers.Add("X-Forwarded-For", "203.0.113.7");
@@ -66,7 +66,7 @@ public class ConsoleTests
         Assert.Equal("/login", ServiceHost.Target(await browser.SendAsync(logout)));
         Assert.Equal("/login?ReturnUrl=%2Fjobs", ServiceHost.Target(await browser.GetAsync("/jobs")));
 
-        // Удачный вход обнулил счётчик: пятая неудача подряд блокирует, и верный пароль уже не пускает.
+        // The sign-in cleared the count: the fifth failure in a row locks, then the right password is refused too.
         for (var i = 0; i < 4; i++)
             Assert.Contains("Неверный логин или пароль", await SignIn("admin", "wrong-password"));
         Assert.Contains("Слишком много неудачных попыток", await SignIn("admin", "wrong-password"));
@@ -111,7 +111,7 @@ public class ConsoleTests
         Assert.Contains("Смотрящий Новый", admins);
         Assert.Contains("Очередь: просмотр; Пользователи: просмотр; Настройки: просмотр; Администраторы: просмотр; Журнал службы: просмотр", admins);
         Assert.Contains("нет пароля, OIDC выключен", admins);
-        // Новые права действуют в той же сессии, со следующего запроса.
+        // New rights hold in the same session from its next request.
         Assert.Contains("href=\"/jobs\"", await Pages.TextAsync(watching, "/"));
 
         await auth.SetPasswordAsync(viewer.Id, "password3");
@@ -148,7 +148,7 @@ public class ConsoleTests
         var exported = (await audit.ListAsync(new AuditFilter(AuditGroup.Admins))).Items[0];
         Assert.Equal((AuditAction.AuditExported, "Выгружено записей: 1 (вид: СНИЛС, администратор: admin, поиск: «Иванов»)"),
             (exported.Action, exported.Details));
-        // Постранично: новые сверху.
+        // Paged, newest first.
         var second = await audit.ListAsync(new AuditFilter(Page: 1, PageSize: 3));
         Assert.Equal((4, "Вход по паролю"), (second.Total, second.Items.Single().Details));
 

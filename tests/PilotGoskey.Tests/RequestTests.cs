@@ -20,7 +20,7 @@ public sealed class PilotService : IDisposable
 {
     public const string IvanovSnils = "112-233-445 95";
     public readonly StandIn Pilot = new("PilotServer/Server");
-    // Обработчик очереди проходит её только при старте: отмену во время отправки его сохранение затирает.
+    // The queue processor passes only at start: its save overwrites a cancel that comes while it sends.
     public readonly ServiceHost Host = new(new() { ["Settings:Queue:PollIntervalSeconds"] = "3600" });
     public readonly X509Certificate2 Expiring = AddCertificate("ООО Ромашка", "7701234567", TimeSpan.FromDays(10.5));
     public readonly X509Certificate2 Valid = AddCertificate("ООО Лютик", "7707654321", TimeSpan.FromDays(400));
@@ -28,11 +28,20 @@ public sealed class PilotService : IDisposable
 
     public PilotService()
     {
-        Host.Get<AdminAuth>().CreateAsync("admin", "Администратор Службы", "password1").Wait();
-        Admin = Host.SignInAsync("admin", "password1").Result;
-        Host.Get<SnilsDirectory>().SetAsync(2, IvanovSnils).Wait();
-        SavePilotAsync("goskey").Wait();
-        Until(() => Host.Get<IPilotConnectionProvider>().Status.State == PilotConnectionState.Connected);
+        try
+        {
+            Host.Get<AdminAuth>().CreateAsync("admin", "Администратор Службы", "password1").Wait();
+            Admin = Host.SignInAsync("admin", "password1").Result;
+            Host.Get<SnilsDirectory>().SetAsync(2, IvanovSnils).Wait();
+            SavePilotAsync("goskey").Wait();
+            Until(() => Host.Get<IPilotConnectionProvider>().Status.State == PilotConnectionState.Connected);
+        }
+        catch
+        {
+            // xunit does not dispose a fixture that failed to start.
+            Dispose();
+            throw;
+        }
     }
 
     public ISettingsStore Settings => Host.Get<ISettingsStore>();
@@ -126,8 +135,7 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
         Assert.Equal(("Иванов Иван Иванович", PilotService.IvanovSnils, "Подписать проектную документацию ПЗ-17"),
             (job.SignerName, job.Snils, job.Description));
         var status = await service.SendAsync<Guid, SigningStatus>(nameof(IGoskeyService.GetStatusAsync), id);
-        Assert.Equal(id, status.JobId);
-        Assert.Equal((SigningState.Queued, false), (status.State, status.IsFinal));
+        Assert.Equal((id, SigningState.Queued, false), (status.JobId, status.State, status.IsFinal));
         Assert.Equal((SigningState.Queued, "Заявка поставлена в очередь"), (status.Events.Single().State, status.Events[0].Message));
         var snils = await service.SendAsync<SnilsCheckRequest, SnilsCheckResult>(nameof(IGoskeyService.CheckSnilsAsync),
             new SnilsCheckRequest { PersonIds = [2, 3, 99] });
@@ -135,11 +143,11 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
 
         async Task<string> Refusal(int signer, string fileName = "ПЗ-17.pdf", double days = 1) =>
             (await Assert.ThrowsAsync<InvalidOperationException>(() => service.SubmitAsync(signer, fileName, days))).Message;
-        // Неизвестный Pilot подписант не занимает должность запроса: отказ тот же, что занявшему другую.
+        // A signer Pilot does not know holds no position either: the same refusal as for one holding another.
         foreach (var signer in new[] { 99, 4 })
             Assert.Equal("Подписать запрос для должности «Главный инженер проекта» может только тот, кто её занимает или замещает",
                 await Refusal(signer));
-        // Петров замещает должность 11, проверку должности он проходит.
+        // Петров deputises position 11, so he passes the position check.
         Assert.StartsWith("Для пользователя «Петров Пётр Петрович» не указан СНИЛС", await Refusal(3));
         Assert.Equal("Недопустимое имя файла документа: a/b.pdf", await Refusal(2, "a/b.pdf"));
         Assert.Equal("Госключ не принимает файлы с расширением .exe", await Refusal(2, "ПЗ-17.exe"));
@@ -173,7 +181,7 @@ public class RequestTests(PilotService service) : IClassFixture<PilotService>
             await service.SavePilotAsync("goskey");
         }
         PilotService.Until(() => pilot.Status.State == PilotConnectionState.Connected);
-        // Потерянное подключение служба восстанавливает сама, через 10 с после разрыва.
+        // A lost connection comes back by itself 10 s after the loss.
         service.Pilot.Stop();
         PilotService.Until(() => pilot.Status.Error?.StartsWith("Подключение разорвано: ") == true);
         service.Pilot.Start();

@@ -21,13 +21,13 @@ public class RulesTests
     [Theory]
     [InlineData("112-233-445 95", null, "112-233-445 95")]
     [InlineData(" 11223344595 ", null, "112-233-445 95")]
-    [InlineData("900-000-091 00", null, "900-000-091 00")] // сумма 100 даёт 00
-    [InlineData("900 000 092-00", null, "900-000-092 00")] // сумма 101 тоже
+    [InlineData("900-000-091 00", null, "900-000-091 00")] // sum 100 gives 00
+    [InlineData("900 000 092-00", null, "900-000-092 00")] // so does 101
     [InlineData("112-233-445 96", "Неверное контрольное число СНИЛС", null)]
     [InlineData("112-233-445 9", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)]
     [InlineData("112-233-445 95 1", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)]
     [InlineData("112.233.445 95", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)]
-    [InlineData("１１２-２３３-４４５ ９５", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)] // не ASCII-цифры
+    [InlineData("１１２-２３３-４４５ ９５", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)] // digits, but not ASCII
     [InlineData(" ", "СНИЛС состоит из 11 цифр, например 112-233-445 95", null)]
     public void Snils_IsElevenDigitsWithChecksum_AndIsKeptNormalized(string value, string error, string normalized)
     {
@@ -43,7 +43,7 @@ public class RulesTests
         {
             [AdminSection.Jobs] = AccessLevel.Edit, [AdminSection.Users] = AccessLevel.View, [AdminSection.Audit] = AccessLevel.Edit,
         });
-        // Журналы только просматривают; не названные разделы закрыты.
+        // Logs are view-only; sections not named are closed.
         Assert.Equal([AccessLevel.Edit, AccessLevel.View, AccessLevel.None, AccessLevel.None, AccessLevel.View, AccessLevel.None],
             AdminPermissions.Sections.Select(s => rights[s]));
         Assert.Equal(rights, AdminPermissions.Parse(rights.Serialize()));
@@ -79,7 +79,7 @@ public class RulesTests
         Assert.Equal(AdminLoginResult.LockedOut, await Login("password1"));
         Assert.Equal(AdminLoginResult.Success, await Login("password1", "10.0.0.2"));
 
-        // Через минуту счёт начинается заново: блокирует снова пятая неудача.
+        // After the minute the count starts again: the fifth failure locks again.
         clock.Now = clock.Now.AddSeconds(1);
         for (var i = 0; i < 4; i++)
             Assert.Equal(AdminLoginResult.Invalid, await Login("wrong"));
@@ -102,7 +102,7 @@ public class RulesTests
         await Refused(() => auth.DeleteAsync(first.Id, viewer.Id));
         Assert.Equal("Нельзя удалить самого себя", (await Assert.ThrowsAsync<ArgumentException>(() => auth.DeleteAsync(first.Id, first.Id))).Message);
 
-        // Второй с паролем и правом — и первого можно лишить всего.
+        // With a second such admin the first may lose everything.
         await auth.SetPermissionsAsync(viewer.Id, AdminPermissions.Full);
         await auth.SetPermissionsAsync(first.Id, AdminPermissions.ViewOnly);
         await auth.SetPasswordAsync(first.Id, null);
