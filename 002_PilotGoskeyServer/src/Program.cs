@@ -25,7 +25,7 @@ builder.Logging.AddProvider(serviceLog);
 services.AddSingleton(serviceLog);
 
 services.AddDbContextFactory<GoskeyDbContext>(options =>
-    options.UseSqlite(builder.Configuration.GetConnectionString("Goskey")));
+    GoskeyDbContext.Configure(options, builder.Configuration.GetConnectionString("Goskey")));
 services.AddSingleton(TimeProvider.System);
 services.AddDataProtection();
 services.AddHttpClient();

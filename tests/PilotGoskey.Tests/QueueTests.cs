@@ -151,7 +151,7 @@ public class QueueTests(SigningHosts hosts) : IClassFixture<SigningHosts>
 /// <summary>Branches of the processor that the stand-ins cannot produce, with the gateway replaced.</summary>
 public class ProcessorBranchTests
 {
-    private sealed class UnknownOutcomeGateway : IGoskeyGateway
+    private sealed class Gateway(Func<Task<string>> send) : IGoskeyGateway
     {
         public int Sends;
 
@@ -160,31 +160,41 @@ public class ProcessorBranchTests
         {
             Interlocked.Increment(ref Sends);
             Assert.All(documentPaths, path => Assert.True(File.Exists(path)));
-            throw new GoskeyOutcomeUnknownException("отправка в ЕПГУ не завершилась, заявка могла быть создана");
+            return send();
         }
 
-        public Task<GoskeyOrderStatus> GetOrderStatusAsync(string orderId, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<GoskeyOrderStatus> GetOrderStatusAsync(string orderId, CancellationToken cancellationToken) =>
+            Task.FromResult(new GoskeyOrderStatus { StatusId = 2, StatusName = "Ожидает подписания" });
 
         public Task<byte[]> DownloadDetachedSignatureAsync(long statusHistoryId, string documentFileName, CancellationToken cancellationToken) =>
             throw new NotSupportedException();
     }
 
-    [Fact]
-    public async Task UnknownOutcome_FailsTheJob_WithoutASecondSend_AndAChangedDocumentFails()
+    private static async Task<ServiceHost> HostAsync(StandIn pilot, IGoskeyGateway gateway)
     {
-        var gateway = new UnknownOutcomeGateway();
-        using var pilot = new StandIn("PilotServer/Server");
-        await using var host = new ServiceHost(services: s => s.AddSingleton<IGoskeyGateway>(gateway));
+        var host = new ServiceHost(services: s => s.AddSingleton(gateway));
         var settings = host.Get<ISettingsStore>();
         await settings.SaveAsync(settings.Current with { Pilot = new PilotSettings { Url = pilot.Url + "/pilot", Login = "goskey", Password = "goskey" } });
         await SigningHosts.Until(() => Task.FromResult(host.Get<IPilotConnectionProvider>().Status.State == PilotConnectionState.Connected));
-        var queue = host.Get<SigningQueue>();
-        // The second job names a file that is not in the document's current version.
-        SigningJobDocumentRequest Document(int file) => new(Guid.Parse("22222222-2222-4222-8222-000000000001"),
-            Guid.Parse($"33333333-3333-4333-8333-00000000000{file}"), Guid.Parse("44444444-4444-4444-8444-000000000001"), "ПЗ-17.pdf");
+        return host;
+    }
 
-        var sent = await queue.EnqueueAsync(new SigningJobRequest([Document(1)], "112-233-445 95", "Подписать", DateTime.UtcNow.AddDays(1), null, "Сидорова"));
-        var changed = await queue.EnqueueAsync(new SigningJobRequest([Document(2)], "112-233-445 95", "Подписать", DateTime.UtcNow.AddDays(1), null, "Сидорова"));
+    // The second job names a file that is not in the document's current version.
+    private static SigningJobRequest Request(int file) => new(
+        [new(Guid.Parse("22222222-2222-4222-8222-000000000001"), Guid.Parse($"33333333-3333-4333-8333-00000000000{file}"),
+            Guid.Parse("44444444-4444-4444-8444-000000000001"), "ПЗ-17.pdf")],
+        "112-233-445 95", "Подписать", DateTime.UtcNow.AddDays(1), null, "Сидорова");
+
+    [Fact]
+    public async Task UnknownOutcome_FailsTheJob_WithoutASecondSend_AndAChangedDocumentFails()
+    {
+        var gateway = new Gateway(() => throw new GoskeyOutcomeUnknownException("отправка в ЕПГУ не завершилась, заявка могла быть создана"));
+        using var pilot = new StandIn("PilotServer/Server");
+        await using var host = await HostAsync(pilot, gateway);
+        var queue = host.Get<SigningQueue>();
+
+        var sent = await queue.EnqueueAsync(Request(1));
+        var changed = await queue.EnqueueAsync(Request(2));
 
         await SigningHosts.Until(async () => (await queue.GetAsync(sent)).State.IsFinal() && (await queue.GetAsync(changed)).State.IsFinal());
         await Task.Delay(2500);
@@ -193,6 +203,24 @@ public class ProcessorBranchTests
             (job.State, job.LastError, gateway.Sends));
         var refused = await queue.GetAsync(changed);
         Assert.Equal((SigningJobState.Failed, "Файла нет в текущей версии документа"), (refused.State, refused.LastError));
+    }
+
+    [Fact]
+    public async Task CancelWhileSending_Stands()
+    {
+        var release = new TaskCompletionSource<string>();
+        using var pilot = new StandIn("PilotServer/Server");
+        await using var host = await HostAsync(pilot, new Gateway(() => release.Task));
+        var queue = host.Get<SigningQueue>();
+        var jobId = await queue.EnqueueAsync(Request(1));
+        await SigningHosts.Until(async () => (await queue.GetAsync(jobId)).State == SigningJobState.Sending);
+
+        await queue.CancelAsync(jobId);
+        release.SetResult("1001");
+        await Task.Delay(2500);
+
+        var job = await queue.GetAsync(jobId);
+        Assert.Equal((SigningJobState.Cancelled, null), (job.State, job.OrderId));
     }
 }
 

@@ -169,7 +169,7 @@ public class RulesTests
         Assert.Equal([ids[1]], await Find("7701"));
         Assert.Empty(await Find("770"));
         Assert.Equal([ids[2], ids[0]], await Find("Иван"));
-        Assert.Equal([ids[1]], await Find("Кузнецов"));
+        Assert.Equal([ids[1]], await Find("кузнецов"));
         Assert.Equal([ids[1]], await Find(null, new DateTime(2026, 3, 2), new DateTime(2026, 3, 3)));
         var page = await queue.ListAsync(new JobFilter(null, null, null, "", Page: 1, PageSize: 2));
         Assert.Equal((3, ids[0]), (page.Total, Assert.Single(page.Items).Id));

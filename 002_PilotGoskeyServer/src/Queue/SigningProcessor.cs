@@ -59,6 +59,19 @@ internal sealed class SigningProcessor(IDbContextFactory<GoskeyDbContext> dbFact
 
     private async Task ProcessAsync(Guid jobId, QueueSettings queueSettings, CancellationToken cancellationToken)
     {
+        try
+        {
+            await ProcessJobAsync(jobId, queueSettings, cancellationToken);
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            // Заявку отменили, пока её обрабатывали: отмена остаётся в силе.
+            logger.LogInformation("Job {JobId} was changed while it was processed; the cancellation stands", jobId);
+        }
+    }
+
+    private async Task ProcessJobAsync(Guid jobId, QueueSettings queueSettings, CancellationToken cancellationToken)
+    {
         await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         var job = await db.Jobs.Include(x => x.Documents.OrderBy(d => d.Position))
             .FirstOrDefaultAsync(x => x.Id == jobId, cancellationToken);
@@ -78,7 +91,7 @@ internal sealed class SigningProcessor(IDbContextFactory<GoskeyDbContext> dbFact
             else
                 await SaveSignaturesAsync(db, job, cancellationToken);
         }
-        catch (Exception e) when (!cancellationToken.IsCancellationRequested)
+        catch (Exception e) when (!cancellationToken.IsCancellationRequested && e is not DbUpdateConcurrencyException)
         {
             var now = Now;
             if (IsRetryable(e) && taken != SigningJobState.Signed && IsExpired(job))
