@@ -42,6 +42,7 @@ internal sealed class PilotConnectionProvider : BackgroundService, IPilotConnect
     private volatile PilotConnection? _connection;
     private volatile PilotConnectionStatus _status;
     private TaskCompletionSource _reconnect = NewSignal();
+    private PilotSettings? _connectedWith;
 
     public PilotConnectionProvider(ISettingsStore settings, IServiceProvider services, TimeProvider time,
         ILogger<PilotConnectionProvider> logger)
@@ -57,8 +58,6 @@ internal sealed class PilotConnectionProvider : BackgroundService, IPilotConnect
                 Reconnect();
         };
     }
-
-    private PilotSettings? _connectedWith;
 
     public PilotConnectionStatus Status => _status;
 
