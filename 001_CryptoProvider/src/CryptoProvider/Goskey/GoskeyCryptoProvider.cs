@@ -36,7 +36,7 @@ namespace CryptoProvider.Goskey
         /// result is cached as well as a true one.
         /// </summary>
         private static readonly ConcurrentDictionary<string, bool> SupportedAlgorithms = new ConcurrentDictionary<string, bool>();
-        private static readonly TimeSpan SigningLifetime = TimeSpan.FromHours(24);
+        internal static readonly TimeSpan SigningLifetime = TimeSpan.FromHours(24);
         private readonly IFileProvider _fileProvider;
         private readonly IObjectsRepository _repository;
         private readonly Regex _cnRegex = new Regex(@"(?:CN|cn)=([^\n,]+)");
@@ -367,27 +367,34 @@ namespace CryptoProvider.Goskey
                 DispatcherPriority.Loaded);
         }
 
+        /// <summary>
+        /// Заявка на подпись файлов: каждый уходит в Госключ под новым именем с прежним расширением.
+        /// </summary>
+        internal static SigningRequest NewSigningRequest(IPerson initiator, int signerPersonId, DateTime expirationUtc,
+            IEnumerable<(Guid ObjectId, Guid FileId, Guid SignatureRequestId, string FileName)> files)
+        {
+            return new SigningRequest
+            {
+                Documents = files.Select(file => new SigningDocument
+                {
+                    ObjectId = file.ObjectId,
+                    FileId = file.FileId,
+                    SignatureRequestId = file.SignatureRequestId,
+                    DocumentFileName = Path.ChangeExtension(Guid.NewGuid().ToString(), Path.GetExtension(file.FileName))
+                }).ToList(),
+                Description = "Подписание документов в Pilot",
+                ExpirationUtc = expirationUtc,
+                InitiatorPersonId = initiator.Id,
+                InitiatorName = initiator.DisplayName,
+                SignerPersonId = signerPersonId
+            };
+        }
+
         private void SignCore(Guid documentId, IFile file, Guid signatureRequestId)
         {
             var person = _repository.GetCurrentPerson();
-            var request = new SigningRequest
-            {
-                Documents =
-                {
-                    new SigningDocument
-                    {
-                        ObjectId = documentId,
-                        FileId = file.Id,
-                        SignatureRequestId = signatureRequestId,
-                        DocumentFileName = Path.ChangeExtension(Guid.NewGuid().ToString(), Path.GetExtension(file.Name))
-                    }
-                },
-                Description = "Подписание документов в Pilot",
-                ExpirationUtc = DateTime.UtcNow.Add(SigningLifetime),
-                InitiatorPersonId = person.Id,
-                InitiatorName = person.DisplayName,
-                SignerPersonId = person.Id
-            };
+            var request = NewSigningRequest(person, person.Id, DateTime.UtcNow.Add(SigningLifetime),
+                new[] { (documentId, file.Id, signatureRequestId, file.Name) });
 
             var vm = new GoskeySigningViewModel(request, _goskeyService);
             var view = new GoskeySigningView { DataContext = vm, Owner = LayoutHelper.GetOwnerWindow() };

@@ -23,7 +23,6 @@ public class SendForSigningMenu : IMenu<ObjectsViewContext>
 {
     private const string ItemName = "GoskeySendForSigning";
     private const string Caption = "Госключ";
-    private static readonly TimeSpan SigningLifetime = TimeSpan.FromHours(24);
     private readonly IObjectsRepository _repository;
     private readonly IGoskeyService _goskeyService;
 
@@ -79,7 +78,7 @@ public class SendForSigningMenu : IMenu<ObjectsViewContext>
         if (!send)
             return;
 
-        var batches = SendBatch.Build(selection.Selected, _repository.GetCurrentPerson(), DateTime.UtcNow.Add(SigningLifetime));
+        var batches = SendBatch.Build(selection.Selected, _repository.GetCurrentPerson(), DateTime.UtcNow.Add(GoskeyCryptoProvider.SigningLifetime));
         var vm = new GoskeySendViewModel(batches, _goskeyService);
         var view = new GoskeySigningView { DataContext = vm, Owner = LayoutHelper.GetOwnerWindow() };
         var sending = new CancellationTokenSource();

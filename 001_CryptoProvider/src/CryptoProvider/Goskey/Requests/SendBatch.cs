@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using PilotGoskey.Core;
 using Welletec.Pilot.SDK;
@@ -27,7 +26,7 @@ public sealed class SendBatch
 
     /// <summary>
     /// Packs each chosen signer's documents into requests (RequestPacker); a file too large for
-    /// any request becomes a batch with its error. Document names are made as Sign makes them.
+    /// any request becomes a batch with its error. Requests are made as Sign makes them.
     /// </summary>
     public static IReadOnlyList<SendBatch> Build(IEnumerable<SignerGroup> signers, IPerson initiator, DateTime expirationUtc)
     {
@@ -35,21 +34,9 @@ public sealed class SendBatch
         foreach (var signer in signers)
         {
             var packs = RequestPacker.Pack(signer.Requests, r => r.FileSize, out var tooLarge);
-            batches.AddRange(packs.Select(pack => new SendBatch(signer.SignerName, new SigningRequest
-            {
-                Documents = pack.Select(r => new SigningDocument
-                {
-                    ObjectId = r.DocumentId,
-                    FileId = r.FileId,
-                    SignatureRequestId = r.RequestId,
-                    DocumentFileName = Path.ChangeExtension(Guid.NewGuid().ToString(), Path.GetExtension(r.FileName))
-                }).ToList(),
-                Description = "Подписание документов в Pilot",
-                ExpirationUtc = expirationUtc,
-                InitiatorPersonId = initiator.Id,
-                InitiatorName = initiator.DisplayName,
-                SignerPersonId = signer.PersonId.Value
-            })));
+            batches.AddRange(packs.Select(pack => new SendBatch(signer.SignerName, GoskeyCryptoProvider.NewSigningRequest(
+                initiator, signer.PersonId.Value, expirationUtc,
+                pack.Select(r => (r.DocumentId, r.FileId, r.RequestId, r.FileName))))));
             batches.AddRange(tooLarge.Select(r => new SendBatch(signer.SignerName, null,
                 $"файл «{r.FileName}» больше {RequestPacker.MaxDocumentBytes / (1024 * 1024)} МБ и не может быть отправлен")));
         }
