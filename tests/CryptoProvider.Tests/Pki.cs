@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Esf;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
@@ -35,6 +36,7 @@ namespace CryptoProvider.Tests
             Signer = Issue("CN=Иванов Иван Иванович, O=Test", _key.Public, Root);
             Tsa = Issue("CN=Test TSA", _key.Public, Root, timeStamping: true);
             Stranger = Issue("CN=Stranger", _key.Public, null);
+            UntrustedTsa = Issue("CN=Untrusted TSA", _key.Public, null, timeStamping: true);
             _trusted = new X509Certificate2(Root.GetEncoded());
             using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
@@ -45,22 +47,31 @@ namespace CryptoProvider.Tests
         public BcCertificate Signer { get; }
         public BcCertificate Tsa { get; }
         public BcCertificate Stranger { get; }
+        public BcCertificate UntrustedTsa { get; }
 
-        /// <summary>Detached CMS of the data; with a time-stamp token over its signature it is CAdES-T.</summary>
-        public byte[] Sign(byte[] data, bool timeStamp, BcCertificate signer = null)
+        /// <summary>
+        /// Detached CMS of the data; with a time-stamp token over its signature it is CAdES-T, with
+        /// a signed (implied) signature policy it is CAdES-EPES.
+        /// </summary>
+        public byte[] Sign(byte[] data, bool timeStamp, BcCertificate signer = null, BcCertificate tsa = null, bool policy = false)
         {
             var generator = new CmsSignedDataGenerator();
-            generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(new Asn1SignatureFactory("SHA256WITHRSA", _key.Private), signer ?? Signer));
+            var signed = new Org.BouncyCastle.Asn1.Cms.AttributeTable(policy
+                ? new Asn1EncodableVector(new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAAEtsSigPolicyID, new DerSet(new SignaturePolicyIdentifier())))
+                : new Asn1EncodableVector());
+            generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().WithSignedAttributeGenerator(new DefaultSignedAttributeTableGenerator(signed)).Build(new Asn1SignatureFactory("SHA256WITHRSA", _key.Private), signer ?? Signer));
             generator.AddCertificates(CollectionUtilities.CreateStore(new[] { signer ?? Signer }));
             var cms = generator.Generate(new CmsProcessableByteArray(data), false);
             if (!timeStamp)
                 return cms.GetEncoded();
 
             var info = cms.GetSignerInfos().GetSigners().First();
-            var tsa = new TimeStampTokenGenerator(_key.Private, Tsa, TspAlgorithms.Sha256, "1.2.3.4.1");
-            tsa.SetCertificates(CollectionUtilities.CreateStore(new[] { Tsa }));
-            var request = new TimeStampRequestGenerator().Generate(TspAlgorithms.Sha256, DigestUtilities.CalculateDigest("SHA256", info.GetSignature()));
-            var token = tsa.Generate(request, BigInteger.One, StampTime);
+            var authority = new TimeStampTokenGenerator(_key.Private, tsa ?? Tsa, TspAlgorithms.Sha256, "1.2.3.4.1");
+            authority.SetCertificates(CollectionUtilities.CreateStore(new[] { tsa ?? Tsa }));
+            var requests = new TimeStampRequestGenerator();
+            requests.SetCertReq(true);
+            var request = requests.Generate(TspAlgorithms.Sha256, DigestUtilities.CalculateDigest("SHA256", info.GetSignature()));
+            var token = authority.Generate(request, BigInteger.One, StampTime);
             var attribute = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken, new DerSet(Asn1Object.FromByteArray(token.GetEncoded())));
             info = SignerInformation.ReplaceUnsignedAttributes(info, new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(attribute)));
             return CmsSignedData.ReplaceSigners(cms, new SignerInformationStore(info)).GetEncoded();

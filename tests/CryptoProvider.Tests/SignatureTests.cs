@@ -41,6 +41,15 @@ public class SignatureTests : IClassFixture<Pki>
     }
 
     [Fact]
+    public void ReadSignature_TimeStampAuthorityWithoutTrustedChainLeavesCertificateUnconfirmed()
+    {
+        var calls = ReadSignature(Document, _pki.Sign(Document, timeStamp: true, tsa: _pki.UntrustedTsa));
+
+        Assert.Contains("valid", calls);
+        Assert.DoesNotContain("certificate", calls);
+    }
+
+    [Fact]
     public void ReadSignature_WithoutSignatureFileReportsNothing()
     {
         var request = new Request { PositionId = 7, LastSignCadesType = CadesType.CAdES_T };
@@ -61,6 +70,16 @@ public class SignatureTests : IClassFixture<Pki>
         Assert.Equal("name:Иванов Иван Иванович", listener.Calls[0]);
         Assert.StartsWith("date:" + DateTime.Now.ToString("d"), listener.Calls[1]);
         Assert.Equal(new[] { "valid", "certificate", "cades:" + CadesType.CAdES_BES, "oid:1.2.840.113549.1.1.1", "completed" }, listener.Calls.GetRange(2, 5));
+    }
+
+    [Fact]
+    public void ReadImportedSignature_SignedPolicyMakesEpes()
+    {
+        var listener = new Listener();
+
+        Provider().ReadImportedSignature(new MemoryStream(Document), Base64.Encode(_pki.Sign(Document, false, policy: true)), listener);
+
+        Assert.Contains("cades:" + CadesType.CAdES_EPES, listener.Calls);
     }
 
     [Fact]

@@ -209,7 +209,7 @@ namespace CryptoProvider.Goskey
         }
 
         /// <summary>
-        /// Each level builds on the one before: EPES needs a policy attribute, T needs a signature
+        /// Each level builds on the one before: EPES needs a signed policy attribute, T needs a signature
         /// timestamp and replaces EPES, and C needs T plus both certificate and revocation refs.
         /// Example: a timestamp plus both refs but no values gives CAdES_C.
         /// </summary>
@@ -217,11 +217,10 @@ namespace CryptoProvider.Goskey
         {
             var result = CadesType.CAdES_BES;
             var isSigned = true;
+            var hasSignaturePolicy = signerInfo.SignedAttributes?.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID)?.Count > 0;
+            result = isSigned && hasSignaturePolicy ? CadesType.CAdES_EPES : result;
             if (signerInfo.UnsignedAttributes is null)
                 return result;
-
-            var hasSignaturePolicy = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID)?.Count > 0;
-            result = isSigned && hasSignaturePolicy ? CadesType.CAdES_EPES : result;
 
             var tsp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
             var isTimestamped = isSigned && tsp is not null && tsp.Count > 0;

@@ -303,9 +303,9 @@ namespace CryptoProvider.Goskey
                 {
                     CertificatesChainValidator.ValidateCertificateChain(chain);
                 }
-                else
+                else if (!CheckCertificate(timeStampCert))
                 {
-                    CheckCertificate(timeStampCert);
+                    return false;
                 }
 
                 return true;
