@@ -1,6 +1,11 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using PilotGoskeyServer.Components.Pages;
+using PilotGoskeyServer.Data;
 using PilotGoskeyServer.Web;
 
 namespace PilotGoskey.Tests;
@@ -155,6 +160,46 @@ public class ConsoleTests
         var viewer = await host.SignInAsync("viewer", "password2");
         Assert.Equal("/?ReturnUrl=%2Faudit%2Fexport", ServiceHost.Target(await viewer.GetAsync("/audit/export")));
         Assert.Equal("/login?ReturnUrl=%2Faudit%2Fexport", ServiceHost.Target(await host.Browser().GetAsync("/audit/export")));
+    }
+
+    [Fact]
+    public async Task AuditPage_SearchTypedOnWhileAnEarlierLoadRuns_ShowsTheLatestSearch()
+    {
+        using var host = new ServiceHost();
+        var audit = host.Get<AuditLog>();
+        await audit.WriteAsync(AuditAction.SnilsSet, "admin", "Главный Админ", "127.0.0.1", "Иванов: указан СНИЛС ***-***-445 95");
+        await audit.WriteAsync(AuditAction.SnilsSet, "admin", "Главный Админ", "127.0.0.1", "Петров: указан СНИЛС ***-***-111 45");
+        var gate = new TaskCompletionSource();
+        var page = new Audit();
+        void Set(string property, object value) => typeof(Audit).GetProperty(property, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(page, value);
+        Task Load() => (Task)typeof(Audit).GetMethod("LoadAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, null)!;
+        Set("Log", new AuditLog(new SecondContextWaits(host.Get<IDbContextFactory<GoskeyDbContext>>(), gate.Task), TimeProvider.System, NullLogger<AuditLog>.Instance));
+
+        // The first search's page query waits until the second search has loaded.
+        Set("Search", "Иванов");
+        var first = Load();
+        Set("Search", "Петров");
+        await Load();
+        gate.SetResult();
+        await first;
+
+        var shown = (AuditPage)typeof(Audit).GetField("_page", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        Assert.StartsWith("Петров", Assert.Single(shown.Items).Details);
+    }
+
+    /// <summary>The service's context factory, with its second context given only when the gate opens.</summary>
+    private sealed class SecondContextWaits(IDbContextFactory<GoskeyDbContext> inner, Task gate) : IDbContextFactory<GoskeyDbContext>
+    {
+        private int _calls;
+
+        public GoskeyDbContext CreateDbContext() => inner.CreateDbContext();
+
+        public async Task<GoskeyDbContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref _calls) == 2)
+                await gate;
+            return inner.CreateDbContext();
+        }
     }
 }
 

@@ -84,6 +84,11 @@ public class RulesTests
         for (var i = 0; i < 4; i++)
             Assert.Equal(AdminLoginResult.Invalid, await Login("wrong"));
         Assert.Equal(AdminLoginResult.LockedOut, await Login("wrong"));
+
+        // Failures sent in parallel each count too.
+        var parallel = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => Task.Run(() => Login("wrong", "10.0.0.3"))));
+        Assert.Equal(4, parallel.Count(result => result == AdminLoginResult.Invalid));
+        Assert.Equal(AdminLoginResult.LockedOut, await Login("password1", "10.0.0.3"));
     }
 
     [Fact]

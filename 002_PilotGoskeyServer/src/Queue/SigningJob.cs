@@ -73,7 +73,7 @@ public sealed class SigningJob
     {
         State = state;
         NextAttemptUtc = null;
-        // For Failed, Expired, Rejected or Canceled the message stays as LastError.
+        // For Failed, Expired, Rejected or Cancelled the message stays as LastError.
         LastError = state == SigningJobState.Completed ? null : message;
         foreach (var document in Documents)
         {

@@ -189,17 +189,24 @@ public sealed class AdminAuth
         // reveal which logins exist.
         if (admin == null || !Verify(admin, password))
         {
-            // An expired lockout restarts the count at 1. Example: five failures lock for one
-            // minute; the first failure after that minute is counted as 1, not 6.
-            var failures = attempts.LockedUntil > DateTime.MinValue && attempts.LockedUntil <= before
-                ? 1
-                : attempts.Failures + 1;
-            // The fifth failure stores (0, now + 1 min) and already answers LockedOut; failures 1
-            // to 4 answer Invalid.
-            _failures[clientKey] = failures >= MaxFailures
-                ? (0, before + LockoutTime)
-                : (failures, DateTime.MinValue);
-            return (failures >= MaxFailures ? AdminLoginResult.LockedOut : AdminLoginResult.Invalid, null);
+            // One atomic update of the stored count, so parallel failures from one client each
+            // add one, and a lockout that another attempt has just set stays.
+            var counted = _failures.AddOrUpdate(clientKey, (1, DateTime.MinValue), (_, attempts) =>
+            {
+                if (attempts.LockedUntil > before)
+                    return attempts;
+                // An expired lockout restarts the count at 1. Example: five failures lock for one
+                // minute; the first failure after that minute is counted as 1, not 6.
+                var failures = attempts.LockedUntil > DateTime.MinValue && attempts.LockedUntil <= before
+                    ? 1
+                    : attempts.Failures + 1;
+                // The fifth failure stores (0, now + 1 min) and already answers LockedOut; failures
+                // 1 to 4 answer Invalid.
+                return failures >= MaxFailures
+                    ? (0, before + LockoutTime)
+                    : (failures, DateTime.MinValue);
+            });
+            return (counted.LockedUntil > before ? AdminLoginResult.LockedOut : AdminLoginResult.Invalid, null);
         }
 
         // Success clears the client's counter completely.

@@ -44,6 +44,9 @@ public class Audit : ComponentBase
 
     private int PageIndex { get; set; }
 
+    // Номер последней начатой загрузки: результат более ранней, закончившейся позже, не показываем.
+    private int _loads;
+
     // Адрес выгрузки с теми же условиями отбора, что на экране; постраничного вывода в файле нет.
     private string ExportUrl
     {
@@ -297,12 +300,15 @@ public class Audit : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        var load = ++_loads;
         _logins = await Log.ListLoginsAsync();
         // An empty or unparsable group name gives null, meaning no filter by kind.
         AuditGroup? group = System.Enum.TryParse(Group, out AuditGroup parsed) ? parsed : null;
         // An empty login becomes null, which asks for all administrators.
         var filter = new AuditFilter(group, string.IsNullOrEmpty(Login) ? null : Login, Search, PageIndex, PageSize);
-        _page = await Log.ListAsync(filter);
+        var page = await Log.ListAsync(filter);
+        if (load == _loads)
+            _page = page;
     }
 
     /// <summary>

@@ -268,13 +268,18 @@ public class SettingsPage : ComponentBase
             return;
         }
         // Only the disabled attributes of the rendered buttons read this flag, and the flag itself
-        // does not reject a second call.
+        // does not reject a second call. The message of an earlier failure goes.
+        _denied = null;
         _busy = true;
         try
         {
-            // If the action throws, the finally still clears the flag so the buttons come back.
-            // The result message is not set in that case.
+            // If the action throws, its message is shown instead of the result, and the finally
+            // still clears the flag so the buttons come back.
             await action();
+        }
+        catch (Exception e)
+        {
+            _denied = e.GetBaseException().Message;
         }
         finally
         {
