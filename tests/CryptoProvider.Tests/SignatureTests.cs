@@ -79,6 +79,7 @@ public class SignatureTests : IClassFixture<Pki>
 
         Provider().ReadImportedSignature(new MemoryStream(Document), Base64.Encode(_pki.Sign(Document, false, policy: true)), listener);
 
+        Assert.StartsWith("date:" + DateTime.Now.ToString("d"), listener.Calls[1]);
         Assert.Contains("cades:" + CadesType.CAdES_EPES, listener.Calls);
     }
 

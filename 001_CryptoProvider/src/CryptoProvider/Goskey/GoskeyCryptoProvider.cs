@@ -345,13 +345,13 @@ namespace CryptoProvider.Goskey
         }
 
         /// <summary>
-        /// BES signatures use the signing-time attribute, and every other type uses the timestamp's
-        /// generation time. Both are shown in local short "g" format, and a missing date becomes
+        /// BES and EPES signatures use the signing-time attribute, and every type from T on uses the
+        /// timestamp's generation time. Both are shown in local short "g" format, and a missing date becomes
         /// "[unknown]".
         /// </summary>
         public string GetSignDate(SignerInformation signer, CadesType cadesType)
         {
-            var signDate = cadesType == CadesType.AdesBes ? GetSignDate(signer) : GetSignDateFromTimeStamp(signer);
+            var signDate = cadesType < CadesType.AdesT ? GetSignDate(signer) : GetSignDateFromTimeStamp(signer);
 
             return string.IsNullOrEmpty(signDate) ? "[unknown]" : signDate;
         }
