@@ -195,9 +195,10 @@ public sealed class AdminAuth
             {
                 if (attempts.LockedUntil > before)
                     return attempts;
-                // An expired lockout restarts the count at 1. Example: five failures lock for one
-                // minute; the first failure after that minute is counted as 1, not 6.
-                var failures = attempts.LockedUntil > DateTime.MinValue && attempts.LockedUntil <= before
+                // A lockout left here has expired, and it restarts the count at 1. Example: five
+                // failures lock for one minute; the first failure after that minute is counted as 1,
+                // not 6.
+                var failures = attempts.LockedUntil > DateTime.MinValue
                     ? 1
                     : attempts.Failures + 1;
                 // The fifth failure stores (0, now + 1 min) and already answers LockedOut; failures

@@ -44,7 +44,7 @@ public class SettingsPage : ComponentBase
     /// <summary>Можно ли менять настройки</summary>
     private bool _canEdit;
 
-    /// <summary>Сообщение об отказе на вкладке</summary>
+    /// <summary>Сообщение об отказе или сбое на вкладке</summary>
     private string? _denied;
 
     /// <summary>Права и журнал действий администратора</summary>
