@@ -1,6 +1,7 @@
 using System;
 using CryptoPro.Security.Cryptography.X509Certificates;
 using System.Net.Http;
+using PilotGoskey.Core;
 
 namespace PilotGoskeyServer
 {
@@ -70,11 +71,11 @@ namespace PilotGoskeyServer
             ZipFileName = "request.zip";
             ZipContentType = "application/zip";
 
-            MaxDocumentCount = 20;
+            MaxDocumentCount = GoskeyLimits.MaxDocumentsPerRequest;
             // Counts the extension; the ".sig" suffix is not counted.
             MaxFileNameLength = 50;
-            // 100 MiB = 104,857,600 bytes of the compressed zip.
-            MaxZipBytes = 100L * 1024L * 1024L;
+            // Counts the compressed zip.
+            MaxZipBytes = GoskeyLimits.MaxRequestBytes;
 
             AllowedDocumentExtensions = new string[]
             {
@@ -158,10 +159,6 @@ namespace PilotGoskeyServer
             if (string.IsNullOrWhiteSpace(OrganisationName))
             {
                 throw new ArgumentException("OrganisationName is required.");
-            }
-            if (string.IsNullOrWhiteSpace(ZipContentType))
-            {
-                throw new ArgumentException("ZipContentType is required.");
             }
             if (MaxDocumentCount <= 0)
             {

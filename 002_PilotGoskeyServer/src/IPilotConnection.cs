@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using PilotGoskey.Core;
 using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.Server.Api;
 using Welletec.Pilot.Server.Api.Contracts;
@@ -41,7 +42,7 @@ namespace PilotGoskeyServer
         /// <param name="creds">Параметры подключения.</param>
         /// <param name="clientIdentity">Идентификатор клиента, под которым Служба входит на сервер.</param>
         /// <returns>Подключение готово, когда возвращается Task.</returns>
-        Task ConnectAsync(ConnectionCredentials creds, string clientIdentity = "Pilot-Goskey-Server");
+        Task ConnectAsync(ConnectionCredentials creds, string clientIdentity = Const.ProductName);
 
         /// <summary>
         /// Регистрирует обработчик команд сервера.

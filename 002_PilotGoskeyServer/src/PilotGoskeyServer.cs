@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using PilotGoskey.Core;
 using ProtoBuf;
 using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.Server.Api;
@@ -132,7 +133,7 @@ namespace PilotGoskeyServer
 
         public Task<Exception> Lost => _lost.Task;
 
-        public async Task ConnectAsync(ConnectionCredentials creds, string clientIdentity = "Pilot-Goskey-Server")
+        public async Task ConnectAsync(ConnectionCredentials creds, string clientIdentity = Const.ProductName)
         {
             // The lost-connection listener is set before Connect so that a break during connecting
             // still completes Lost.
@@ -153,7 +154,7 @@ namespace PilotGoskeyServer
             if (DatabaseInfo.Person.IsAdmin)
             {
                 FileArchiveApi = _client.GetFileArchiveAsyncApi();
-                _commandsApi = new RemoteCommandsApi(_client.GetServerCommandApi(this), "Pilot-Goskey-Server");
+                _commandsApi = new RemoteCommandsApi(_client.GetServerCommandApi(this), Const.ProductName);
             }
             else
                 throw new PilotAccountNotAdminException(creds.Username);

@@ -159,7 +159,7 @@ internal sealed class AdminOidcOptions : IConfigureNamedOptions<OpenIdConnectOpt
     {
         var claim = _settings.Current.Security.Oidc.LoginClaim;
         if (string.IsNullOrWhiteSpace(claim))
-            claim = "preferred_username";
+            claim = OidcSettings.DefaultLoginClaim;
         var login = context.Principal?.FindFirst(claim)?.Value;
         // The login is matched trimmed and case-insensitively, just as with password sign-in.
         var admin = _auth.FindByLogin(login);

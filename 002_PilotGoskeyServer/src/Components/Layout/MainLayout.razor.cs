@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
 using PilotGoskeyServer.Components.Shared;
+using PilotGoskeyServer.Web;
 
 namespace PilotGoskeyServer.Components.Layout;
 
@@ -31,12 +32,12 @@ public class MainLayout : LayoutComponentBase
         // Each AddPolicyLink call uses four sequence numbers, from sequence to sequence + 3, so
         // calls step by 4 and the next free number after 30 is 34. Sequence numbers must stay
         // fixed for each call site, because overlapping ranges would confuse the render-tree diff.
-        AddPolicyLink(builder, 10, "Jobs.View", "/jobs", "Очередь");
-        AddPolicyLink(builder, 14, "Users.View", "/users", "Пользователи");
-        AddPolicyLink(builder, 18, "Admins.View", "/admins", "Администраторы");
-        AddPolicyLink(builder, 22, "Settings.View", "/settings", "Настройки");
-        AddPolicyLink(builder, 26, "Audit.View", "/audit", "Журнал действий");
-        AddPolicyLink(builder, 30, "Logs.View", "/logs", "Журнал службы");
+        AddPolicyLink(builder, 10, AdminPolicies.JobsView, "/jobs", "Очередь");
+        AddPolicyLink(builder, 14, AdminPolicies.UsersView, "/users", "Пользователи");
+        AddPolicyLink(builder, 18, AdminPolicies.AdminsView, "/admins", "Администраторы");
+        AddPolicyLink(builder, 22, AdminPolicies.SettingsView, "/settings", "Настройки");
+        AddPolicyLink(builder, 26, AdminPolicies.AuditView, "/audit", "Журнал действий");
+        AddPolicyLink(builder, 30, AdminPolicies.LogsView, "/logs", "Журнал службы");
 
         builder.AddMarkupContent(34, "\r\n        ");
         builder.OpenElement(35, "div");

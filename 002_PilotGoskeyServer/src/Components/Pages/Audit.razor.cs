@@ -12,7 +12,7 @@ namespace PilotGoskeyServer.Components.Pages;
 // Журнал: вход и выход администраторов, неудачные входы, изменения СНИЛС, настроек, администраторов и
 // их прав, отмена заявок. СНИЛС в записях показаны частично.
 
-[Authorize(Policy = "Audit.View")]
+[Authorize(Policy = AdminPolicies.AuditView)]
 [Route("/audit")]
 [Audit.InteractiveServerRenderMode]
 public class Audit : ComponentBase
@@ -58,7 +58,7 @@ public class Audit : ComponentBase
             // Whitespace-only search is left out of the address, and other search text is trimmed.
             if (!string.IsNullOrWhiteSpace(Search)) parts.Add($"search={System.Uri.EscapeDataString(Search.Trim())}");
             // With no conditions, the plain address is used without a query string.
-            return parts.Count == 0 ? "/audit/export" : "/audit/export?" + string.Join("&", parts);
+            return parts.Count == 0 ? AuditExport.Path : AuditExport.Path + "?" + string.Join("&", parts);
         }
     }
 

@@ -115,7 +115,7 @@ public class Dashboard : LiveComponentBase
 		if (_pilot.State == PilotConnectionState.NotConfigured)
 		{
 			builder.OpenComponent<AuthorizeView>(25);
-			builder.AddComponentParameter(26, nameof(AuthorizeView.Policy), "Settings.View");
+			builder.AddComponentParameter(26, nameof(AuthorizeView.Policy), AdminPolicies.SettingsView);
 			builder.AddAttribute(27, nameof(AuthorizeView.Authorized), (RenderFragment<AuthenticationState>)(context => content =>
 				content.AddMarkupContent(0, "<div class=\"buttons\"><a class=\"btn primary\" href=\"/settings\">Настроить</a></div>")));
 			builder.CloseComponent();

@@ -10,7 +10,7 @@ using PilotGoskeyServer.Web;
 namespace PilotGoskeyServer.Components.Pages;
 
 /// <summary>Очередь подписания: фильтр по состоянию и датам, поиск, страницы по 50.</summary>
-[Authorize(Policy = "Jobs.View")]
+[Authorize(Policy = AdminPolicies.JobsView)]
 [Route("/jobs")]
 [RenderModeInteractiveServer]
 public class Jobs : LiveComponentBase

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -55,8 +56,8 @@ public class Login : ComponentBase
 
     /// <summary>Куда после входа вернуться: только свои ссылки, иначе на главную.</summary>
     private string OidcUrl => AdminAuth.IsLocalUrl(ReturnUrl)
-        ? "/login/oidc?returnUrl=" + Uri.EscapeDataString(ReturnUrl!)
-        : "/login/oidc";
+        ? AdminOidc.LoginPath + "?returnUrl=" + Uri.EscapeDataString(ReturnUrl!)
+        : AdminOidc.LoginPath;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -175,7 +176,7 @@ public class Login : ComponentBase
             case AdminLoginResult.Success:
                 // Signing in needs HttpContext. It is only present when this page handles the form
                 // post outside an interactive render mode.
-                await HttpContext!.SignInAsync("Cookies", principal!);
+                await HttpContext!.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal!);
                 await Audit.WriteAsync(AuditAction.SignIn, known, address, "Вход по паролю");
                 // Any ReturnUrl that is not local is replaced by "/", so a crafted link cannot
                 // forward the user off-site after sign-in.

@@ -76,9 +76,8 @@ namespace PilotGoskeyServer.Components.Pages
 
             // HttpContext is set only during static server rendering, which this form post relies
             // on.
-            var context = HttpContext!;
             var principal = await Auth.SignInAsync(admin.Id, AdminSignInMethod.Password);
-            await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
+            await HttpContext!.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
             await Audit.WriteAsync(AuditAction.SignIn, admin, address, "Вход по паролю");
 
             Navigation.NavigateTo("/settings");
@@ -86,16 +85,13 @@ namespace PilotGoskeyServer.Components.Pages
 
         private sealed class SetupModel
         {
-            [Required(ErrorMessage = "Введите логин"), MaxLength(100, ErrorMessage = "Логин слишком длинный")]
+            [Required(ErrorMessage = "Введите логин"), MaxLength(AdminAuth.MaxLoginLength, ErrorMessage = "Логин слишком длинный")]
             public string Login { get; set; } = "admin";
 
             [Required(ErrorMessage = "Введите ФИО")]
             public string FullName { get; set; } = default!;
 
-            /// <summary>
-            /// The label shows the same minimum of 8; change both together.
-            /// </summary>
-            [Required(ErrorMessage = "Введите пароль"), MinLength(8, ErrorMessage = "Пароль слишком короткий")]
+            [Required(ErrorMessage = "Введите пароль"), MinLength(AdminAuth.MinPasswordLength, ErrorMessage = "Пароль слишком короткий")]
             public string Password { get; set; } = default!;
 
             [Required(ErrorMessage = "Повторите пароль")]
