@@ -10,9 +10,6 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
     // Ограничения Госключа берём из клиента, чтобы принять заявку так же, как её примет клиент.
     private static readonly GoskeyEpguClientOptions Limits = new();
 
-    private readonly IDbContextFactory<GoskeyDbContext> db = dbFactory;
-    private readonly TimeProvider time = time;
-
     /// <summary>Описание заявки не длиннее, чем его примет Госключ.</summary>
     public const int MaxDescriptionLength = 249;
 
@@ -54,7 +51,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
         };
         job.AddEvent(now, "Заявка поставлена в очередь");
 
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         db.Jobs.Add(job);
         await db.SaveChangesAsync(cancellationToken);
         // Listeners are told only after the save succeeds. A failed save throws before this line.
@@ -68,7 +65,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
     /// <summary>Список заявок для окна «Очередь и лог ошибок», без документов заявки.</summary>
     public async Task<JobPage> ListAsync(JobFilter filter, CancellationToken cancellationToken = default)
     {
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         IQueryable<SigningJob> query = db.Jobs.AsNoTracking();
         if (filter.States is { Count: > 0 } states)
         {
@@ -128,7 +125,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
     public async Task<IReadOnlyDictionary<SigningJobState, int>> CountByStateAsync(
         DateTime? updatedSinceUtc = null, CancellationToken cancellationToken = default)
     {
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         IQueryable<SigningJob> query = db.Jobs;
         if (updatedSinceUtc is { } since)
         {
@@ -145,7 +142,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
     public async Task<int> CountStuckSavingAsync(DateTime signedBeforeUtc,
         CancellationToken cancellationToken = default)
     {
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         // Uses the latest SigningSaving event of each job, so a job that entered this state more
         // than once is timed from its most recent entry.
         return await db.Jobs.CountAsync(x => x.State == SigningJobState.SigningSaving &&
@@ -156,7 +153,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
     /// <summary>Заявка с историей и списком документов.</summary>
     public async Task<SigningJob?> GetAsync(Guid jobId, CancellationToken cancellationToken = default)
     {
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         // Журнал своим объёмом перевешивает всё остальное: отдельный запрос.
         return await db.Jobs.AsNoTracking().AsSplitQuery()
             .Include(x => x.Documents.OrderBy(d => d.Position))
@@ -181,7 +178,7 @@ public sealed class SigningQueue(IDbContextFactory<GoskeyDbContext> dbFactory, T
 
     private async Task ChangeAsync(Guid jobId, Action<SigningJob, DateTime> change, CancellationToken cancellationToken)
     {
-        await using var db = await this.db.CreateDbContextAsync(cancellationToken);
+        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
         // An unknown id throws before the change runs, so nothing is saved and no event fires.
         var job = await db.Jobs.Include(x => x.Documents).FirstOrDefaultAsync(x => x.Id == jobId, cancellationToken)
             ?? throw new InvalidOperationException("Заявка не найдена");

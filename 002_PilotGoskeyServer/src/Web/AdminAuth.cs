@@ -31,7 +31,7 @@ public sealed class AdminAuth
     private const string MethodClaim = "admin-method";
     private const int MaxFailures = 5;
 
-    private readonly IDbContextFactory<GoskeyDbContext> _db;
+    private readonly IDbContextFactory<GoskeyDbContext> _dbFactory;
     private readonly TimeProvider _time;
     private readonly PasswordHasher<string> _hasher = new();
     /// <summary>
@@ -49,7 +49,7 @@ public sealed class AdminAuth
 
     public AdminAuth(IDbContextFactory<GoskeyDbContext> dbFactory, TimeProvider time)
     {
-        _db = dbFactory;
+        _dbFactory = dbFactory;
         _time = time;
     }
 
@@ -67,7 +67,7 @@ public sealed class AdminAuth
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await using var db = await _db.CreateDbContextAsync(cancellationToken);
+        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
         var loaded = await db.Administrators.AsNoTracking().ToListAsync(cancellationToken);
         Volatile.Write(ref _admins, loaded);
     }
@@ -178,10 +178,10 @@ public sealed class AdminAuth
     public async Task<(AdminLoginResult Result, ClaimsPrincipal? Principal)> TryLoginAsync(
         string login, string password, string clientKey, CancellationToken cancellationToken = default)
     {
-        var before = _time.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
         // A locked client is refused before the password is checked, so a right password does not
         // help during the lockout.
-        if (_failures.TryGetValue(clientKey, out var attempts) && attempts.LockedUntil > before)
+        if (_failures.TryGetValue(clientKey, out var attempts) && attempts.LockedUntil > now)
             return (AdminLoginResult.LockedOut, null);
 
         var admin = Find(login);
@@ -193,7 +193,7 @@ public sealed class AdminAuth
             // add one, and a lockout that another attempt has just set stays.
             var counted = _failures.AddOrUpdate(clientKey, (1, DateTime.MinValue), (_, attempts) =>
             {
-                if (attempts.LockedUntil > before)
+                if (attempts.LockedUntil > now)
                     return attempts;
                 // A lockout left here has expired, and it restarts the count at 1. Example: five
                 // failures lock for one minute; the first failure after that minute is counted as 1,
@@ -204,10 +204,10 @@ public sealed class AdminAuth
                 // The fifth failure stores (0, now + 1 min) and already answers LockedOut; failures
                 // 1 to 4 answer Invalid.
                 return failures >= MaxFailures
-                    ? (0, before + LockoutTime)
+                    ? (0, now + LockoutTime)
                     : (failures, DateTime.MinValue);
             });
-            return (counted.LockedUntil > before ? AdminLoginResult.LockedOut : AdminLoginResult.Invalid, null);
+            return (counted.LockedUntil > now ? AdminLoginResult.LockedOut : AdminLoginResult.Invalid, null);
         }
 
         // Success clears the client's counter completely.
@@ -337,7 +337,7 @@ public sealed class AdminAuth
         await _lock.WaitAsync(cancellationToken);
         try
         {
-            await using var db = await _db.CreateDbContextAsync(cancellationToken);
+            await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
             var result = await change(db);
             // The reload runs only after the change succeeds; if the change throws, the previous
             // list stays published.

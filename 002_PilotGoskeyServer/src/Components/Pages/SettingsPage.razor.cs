@@ -13,7 +13,7 @@ namespace PilotGoskeyServer.Components.Pages;
 
 /// <summary>Страница настроек подключений и очереди</summary>
 [SettingsPage.InteractiveServerRenderMode]
-[Authorize(Policy = "Settings.View")]
+[Authorize(Policy = AdminPolicies.SettingsView)]
 [Route("/settings")]
 public class SettingsPage : ComponentBase
 {
@@ -45,7 +45,7 @@ public class SettingsPage : ComponentBase
     private bool _canEdit;
 
     /// <summary>Сообщение об отказе или сбое на вкладке</summary>
-    private string? _denied;
+    private string? _error;
 
     /// <summary>Права и журнал действий администратора</summary>
     [Inject]
@@ -78,11 +78,11 @@ public class SettingsPage : ComponentBase
         {
             builder.AddMarkupContent(4, "<div class=\"message warn\">У вас есть права только на просмотр настроек.</div>");
         }
-        if (_denied != null)
+        if (_error != null)
         {
             builder.OpenElement(5, "div");
             builder.AddAttribute(6, "class", "message bad");
-            builder.AddContent(7, _denied);
+            builder.AddContent(7, _error);
             builder.CloseElement();
         }
         builder.OpenElement(8, "fieldset");
@@ -172,7 +172,7 @@ public class SettingsPage : ComponentBase
     };
 
     /// <summary>Адреса Госключа для выбранного в форме контура, только для показа</summary>
-    private GoskeySettings _goskeyEndpoints => new() { Contour = _goskey.Contour };
+    private GoskeySettings GoskeyEndpoints => new() { Contour = _goskey.Contour };
 
     /// <summary>Проверяет черновик Pilot, не сохраняя его</summary>
     private Task CheckPilotAsync() => BusyAsync(async () =>
@@ -264,12 +264,12 @@ public class SettingsPage : ComponentBase
         if (edit && !await Activity.CanAsync(AdminSection.Settings, AccessLevel.Edit))
         {
             _canEdit = false;
-            _denied = "Нет прав на изменение настроек";
+            _error = "Нет прав на изменение настроек";
             return;
         }
         // Only the disabled attributes of the rendered buttons read this flag, and the flag itself
         // does not reject a second call. The message of an earlier failure goes.
-        _denied = null;
+        _error = null;
         _busy = true;
         try
         {
@@ -279,7 +279,7 @@ public class SettingsPage : ComponentBase
         }
         catch (Exception e)
         {
-            _denied = e.GetBaseException().Message;
+            _error = e.GetBaseException().Message;
         }
         finally
         {
@@ -371,11 +371,11 @@ public class SettingsPage : ComponentBase
             // with the model.
             field.SetUpdatesAttributeName("value");
             field.OpenElement(4, "option");
-            field.AddAttribute(5, "value", (object)GoskeyContour.Production);
+            field.AddAttribute(5, "value", GoskeyContour.Production);
             field.AddContent(6, "Продуктивный");
             field.CloseElement();
             field.OpenElement(7, "option");
-            field.AddAttribute(8, "value", (object)GoskeyContour.Test);
+            field.AddAttribute(8, "value", GoskeyContour.Test);
             field.AddContent(9, "Тестовый");
             field.CloseElement();
             field.CloseElement();
@@ -423,13 +423,13 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(14, "code");
         // The addresses come from a settings object holding only the draft contour, so they change
         // with the select before saving.
-        builder.AddContent(15, _goskeyEndpoints.EpguBaseUrl);
+        builder.AddContent(15, GoskeyEndpoints.EpguBaseUrl);
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(16, "<dt>Адрес ЕСИА</dt>");
         builder.OpenElement(17, "dd");
         builder.OpenElement(18, "code");
-        builder.AddContent(19, _goskeyEndpoints.EsiaHost);
+        builder.AddContent(19, GoskeyEndpoints.EsiaHost);
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
