@@ -2,7 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 using CryptoPro.Security.Cryptography.X509Certificates;
 
 namespace PilotGoskeyServer;
-#pragma warning disable 0414
+
 internal class CertificateManager
 {
     /// <summary>
@@ -168,4 +168,3 @@ public sealed record Organisation(string Name, string? Inn)
     private static string? NullIfEmpty(string? value)
         => string.IsNullOrEmpty(value) ? null : value;
 }
-#pragma warning restore 0414

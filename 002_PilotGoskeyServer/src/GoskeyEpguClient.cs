@@ -247,7 +247,7 @@ namespace PilotGoskeyServer
                     "originalDocumentFileName");
             }
 
-            byte[] fileBytes = await SendAuthorizedBytesAsync(
+            return await SendAuthorizedBytesAsync(
                 delegate
                 {
                     // Rebuilt each time the factory runs. Both values are escaped, so a space in
@@ -262,8 +262,6 @@ namespace PilotGoskeyServer
 
                     return new HttpRequestMessage(HttpMethod.Get, url);
                 });
-
-            return fileBytes;
         }
 
         /// <summary>
@@ -620,7 +618,7 @@ namespace PilotGoskeyServer
             if (string.IsNullOrWhiteSpace(description))
             {
                 throw new ArgumentException(
-                    "Description is empty. Set options.RequestDescription.");
+                    "Description is empty.");
             }
             if (string.IsNullOrWhiteSpace(orgName))
             {
@@ -694,10 +692,8 @@ namespace PilotGoskeyServer
 
             JObject root = JObject.Parse(rawJson);
 
-            string topLevelCode = root["code"]?.ToString();
-
             GoskeyOrderStatus result = new GoskeyOrderStatus();
-            result.TopLevelCode = topLevelCode;
+            result.TopLevelCode = root["code"]?.ToString();
 
             string orderJson = root["order"]?.ToString();
             if (string.IsNullOrWhiteSpace(orderJson))
@@ -915,8 +911,7 @@ namespace PilotGoskeyServer
         {
             if (e is HttpRequestException)
             {
-                Exception inner = e.InnerException;
-                SocketException se = inner as SocketException;
+                SocketException se = e.InnerException as SocketException;
                 if (se != null)
                 {
                     switch (se.SocketErrorCode)
