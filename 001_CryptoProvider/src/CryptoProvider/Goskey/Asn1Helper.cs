@@ -81,8 +81,7 @@ namespace CryptoProvider.Goskey
 
             try
             {
-                var sigignTime = new Pkcs9SigningTime(signingTimeAttribute.Values[0].RawData);
-                return sigignTime.SigningTime;
+                return new Pkcs9SigningTime(signingTimeAttribute.Values[0].RawData).SigningTime;
             }
             catch (Exception)
             {
@@ -160,11 +159,7 @@ namespace CryptoProvider.Goskey
             if (certChain.Any())
                 return certChain.First();
 
-            var cert = token.GetCertificates().EnumerateMatches(token.SignerID).FirstOrDefault();
-            if (cert != null)
-                return new Org.BouncyCastle.X509.X509Certificate(cert.GetEncoded());
-
-            return null;
+            return token.GetCertificates().EnumerateMatches(token.SignerID).FirstOrDefault();
         }
 
         /// <summary>
@@ -198,10 +193,10 @@ namespace CryptoProvider.Goskey
             if (token.UnsignedAttributes is not null)
             {
                 var certValAttribute = token.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertValues).FirstOrDefault() as Org.BouncyCastle.Asn1.Cms.Attribute;
-                var matchedCertificatesAttribute = (certValAttribute?.AttrValues.FirstOrDefault()) as Org.BouncyCastle.Asn1.Asn1Sequence;
+                var certificateValues = certValAttribute?.AttrValues.FirstOrDefault() as Org.BouncyCastle.Asn1.Asn1Sequence;
 
-                if (matchedCertificatesAttribute is not null && matchedCertificatesAttribute.Any())
-                    foreach (var item in matchedCertificatesAttribute)
+                if (certificateValues is not null && certificateValues.Any())
+                    foreach (var item in certificateValues)
                         result.Add(new Org.BouncyCastle.X509.X509Certificate(item.GetEncoded()));
             }
 
@@ -216,14 +211,13 @@ namespace CryptoProvider.Goskey
         private static CadesType GetCadesType(SignerInformation signerInfo, bool isSelfSignedCertificate)
         {
             var result = CadesType.CAdES_BES;
-            var isSigned = true;
             var hasSignaturePolicy = signerInfo.SignedAttributes?.GetAll(PkcsObjectIdentifiers.IdAAEtsSigPolicyID)?.Count > 0;
-            result = isSigned && hasSignaturePolicy ? CadesType.CAdES_EPES : result;
+            result = hasSignaturePolicy ? CadesType.CAdES_EPES : result;
             if (signerInfo.UnsignedAttributes is null)
                 return result;
 
             var tsp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAASignatureTimeStampToken);
-            var isTimestamped = isSigned && tsp is not null && tsp.Count > 0;
+            var isTimestamped = tsp is not null && tsp.Count > 0;
             result = isTimestamped ? CadesType.CAdES_T : result;
 
             var certificateRefs = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertificateRefs);
@@ -242,8 +236,8 @@ namespace CryptoProvider.Goskey
             // An ESC timestamp gives CAdES_X_L. A cert-CRL timestamp gives CAdES_X_2L and wins
             // when both are present.
             var escTimestamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsEscTimeStamp)?.Count > 0;
-            var isTimestampWithreferencesValues = isReferencesWithRevocationValues && escTimestamp;
-            result = isReferencesWithRevocationValues && escTimestamp ? CadesType.CAdES_X_L : result;
+            var isTimestampWithReferencesValues = isReferencesWithRevocationValues && escTimestamp;
+            result = isTimestampWithReferencesValues ? CadesType.CAdES_X_L : result;
 
 
             var certTimestamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsCertCrlTimestamp)?.Count > 0;
@@ -253,7 +247,7 @@ namespace CryptoProvider.Goskey
             var archiveTimestamp = signerInfo.UnsignedAttributes.GetAll(PkcsObjectIdentifiers.IdAAEtsArchiveTimestamp)?.Count > 0;
             // The archive timestamp counts only alongside one of the two validation timestamps.
             // With values but neither timestamp, the result stays CAdES_C.
-            result = (isTimestampWithreferencesValues || isTimestampValidationData) && archiveTimestamp ? CadesType.CAdES_A : result;
+            result = (isTimestampWithReferencesValues || isTimestampValidationData) && archiveTimestamp ? CadesType.CAdES_A : result;
 
             return result;
         }

@@ -54,10 +54,10 @@ public static class PendingSignatureRequests
     public static bool IsProcessOrTask(IDataObject obj)
     {
         // A null object or a null type yields an empty name and so false.
-        var type = obj?.Type?.Name ?? string.Empty;
-        return type.StartsWith(WorkflowPrefix, StringComparison.Ordinal) ||
-               type.StartsWith(StagePrefix, StringComparison.Ordinal) ||
-               type.StartsWith(TaskPrefix, StringComparison.Ordinal);
+        var typeName = obj?.Type?.Name ?? string.Empty;
+        return typeName.StartsWith(WorkflowPrefix, StringComparison.Ordinal) ||
+               typeName.StartsWith(StagePrefix, StringComparison.Ordinal) ||
+               typeName.StartsWith(TaskPrefix, StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -136,20 +136,20 @@ public static class PendingSignatureRequests
         }
 
         // Документы, связанные с объектами процесса как вложения.
-        var related = processObjects.Values.SelectMany(x => x.Relations)
+        var attachmentIds = processObjects.Values.SelectMany(x => x.Relations)
             .Where(r => r.Type == ObjectRelationType.TaskAttachments || r.Type == ObjectRelationType.TaskInitiatorAttachment)
             .Select(r => r.TargetId)
             .Distinct()
             .ToList();
         // The loader leaves out attachments that no longer exist. Those in the recycle bin or
         // deleted permanently are filtered next.
-        var extras = await load(related);
+        var attachments = await load(attachmentIds);
 
         var result = new List<PendingSignatureRequest>();
-        foreach (var obj in extras.Where(d =>
+        foreach (var attachment in attachments.Where(d =>
                      d.ObjectStateInfo?.State is not (ObjectState.InRecycleBin or ObjectState.DeletedPermanently)))
         {
-            foreach (var file in obj.ActualFileSnapshot?.Files ?? Enumerable.Empty<IFile>())
+            foreach (var file in attachment.ActualFileSnapshot?.Files ?? Enumerable.Empty<IFile>())
             {
                 foreach (var request in file.SignatureRequests ?? Enumerable.Empty<ISignatureRequest>())
                 {
@@ -158,7 +158,7 @@ public static class PendingSignatureRequests
                     // ignored.
                     if (!processObjects.ContainsKey(request.ObjectId) || request.Signs.Any())
                         continue;
-                    result.Add(new PendingSignatureRequest(obj, file, request));
+                    result.Add(new PendingSignatureRequest(attachment, file, request));
                 }
             }
         }
