@@ -50,7 +50,7 @@ namespace CryptoProvider.Goskey
             _repository = repository;
             // The server proxy is taken once, by the server extension name, and every signing
             // dialog opened by this instance reuses it.
-            _goskeyService = repository.GetServerCommandProxy<IGoskeyService>("Pilot-Goskey-Server");
+            _goskeyService = repository.GetServerCommandProxy<IGoskeyService>(Const.ProductName);
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace CryptoProvider.Goskey
                     // The signature file holds Base64 text, decoded in full before verification.
                     var bytes = ConvertFromBase64(signatureStream, signatureRequest.PublicKeyOid)!;
                     var orgUnit = _repository.GetOrganisationUnit(signatureRequest.PositionId);
-                    var verification = VerifyDetachedSignature(StreamToArray(stream).ToArray(), bytes);
+                    var verification = VerifyDetachedSignature(StreamToArray(stream), bytes);
                     var signer = verification.Signer;
                     var signerCertificate = verification.Certificate;
                     // The org unit title, when present, is added after the signer name.
@@ -419,17 +419,17 @@ namespace CryptoProvider.Goskey
             }
         }
 
-        private string GetCnPart(string str)
+        private string GetCnPart(string distinguishedName)
         {
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(distinguishedName))
                 return string.Empty;
 
-            var match = _cnRegex.Matches(str);
-            if (match.Count == 0)
+            var matches = _cnRegex.Matches(distinguishedName);
+            if (matches.Count == 0)
                 return string.Empty;
 
             // Only the first CN is used: "CN=Signer, O=Org" gives "Signer".
-            return match[0].Value.Split('=')[1];
+            return matches[0].Value.Split('=')[1];
         }
 
         private static bool IsCertificateSelfSigned(X509Certificate certificate)
@@ -474,8 +474,7 @@ namespace CryptoProvider.Goskey
             var signingTime = Asn1Helper.GetSignDate(signerInfo);
             if (signingTime.HasValue)
             {
-                var dateUtc = signingTime.Value.ToLocalTime();
-                return dateUtc.ToString("g");
+                return signingTime.Value.ToLocalTime().ToString("g");
             }
             return string.Empty;
         }
@@ -494,8 +493,7 @@ namespace CryptoProvider.Goskey
             try
             {
                 certificate.CheckValidity(DateTime.UtcNow);
-                var certificates = new List<X509Certificate> { certificate };
-                CertificatesChainValidator.ValidateCertificateChain(certificates);
+                CertificatesChainValidator.ValidateCertificateChain(new List<X509Certificate> { certificate });
                 return true;
             }
             catch (Exception)
